@@ -88,9 +88,9 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 			maxIteration = triCount
 		};
 		
-		// Run executes synchronously on this thread, so the lists and job fields below are filled
-		// once it returns.
-		job.Run();
+		// Execute runs synchronously on this thread and, unlike Run, on this job rather than a
+		// copy, so the lists and job fields below are filled once it returns.
+		job.Execute();
 
 		for (var i = 0; i < tris.Length; i++) {
 			var t = tris[i];

@@ -520,6 +520,22 @@ namespace XDrawGizmos
             Pyramid(in center, in top, sides, size, Color);
         }
 
+        public static void Pyramid(in Vector3 center, in Vector3 top, int sides, float size, Color32 color)
+        {
+            // The base corners lie size away from center, on the plane normal to top - center.
+            var rotation = Quaternion.AngleAxis(360f / sides, (top - center).normalized);
+            var from = size * GetArbitraryPerpendicular(top - center);
+            for (var i = 0; i < sides; i++)
+            {
+                var to = rotation * from;
+                var a = center + from;
+                var b = center + to;
+                Line(in a, in b, color);
+                Line(in a, in top, color);
+                from = to;
+            }
+        }
+
         public static void Cone(in Vector3 center, in Vector3 top, float radius)
         {
             Cone(in center, in top, radius, Color);
