@@ -60,7 +60,7 @@ public static class Program
                 for (var i = 0; i < frames; i += 10)
                 {
                     Run(10, keys, i);
-                    var marker = EngineDriver.GizmoSpheres.Find(s => s.color == Color.red);
+                    var marker = EngineDriver.GizmoSpheres.Find(s => s.color.Equals(Color.red));
                     Console.WriteLine($"frame {Time.frameCount}: marker at {marker.center}, s = {wrapper.s:F2}");
                 }
                 break;
@@ -74,7 +74,7 @@ public static class Program
                 break;
             case "normals":
                 var go = new GameObject("Normals");
-                var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, normals = new[] { Vector3.back, Vector3.back, Vector3.back }, triangles = new[] { 0, 1, 2 } };
+                var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, normals = new[] { new Vector3(0, 0, -1), new Vector3(0, 0, -1), new Vector3(0, 0, -1) }, triangles = new[] { 0, 1, 2 } };
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 go.transform.position = new Vector3(0, 0, 2);
                 var normals = go.AddComponent<DebugDrawNormal>();
