@@ -15,6 +15,7 @@ namespace UnityEngine
         public MeshTopology topology;
         public int vertexCount;
         public int instanceCount;
+        public Dictionary<string, Array> buffers;   // per buffer name, the data the draw would read
     }
 
     public static class EngineDriver
@@ -139,32 +140,35 @@ namespace UnityEngine
         // Runs every static [RuntimeInitializeOnLoadMethod] method once, as the engine does at start.
         static void RunInitializers()
         {
+            // The engine loads every script assembly at start, so script assemblies that are
+            // referenced but not yet touched are loaded first.
             var engine = typeof(EngineDriver).Assembly;
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            bool IsScript(Assembly a) => a == engine || a.GetReferencedAssemblies().Any(r => r.Name == engine.GetName().Name);
+            var scripts = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies().Where(IsScript));
+            var found = new List<Assembly>();
+            while (scripts.Count > 0)
             {
-                if (assembly != engine && assembly.GetReferencedAssemblies().All(a => a.Name != engine.GetName().Name))
+                var assembly = scripts.Dequeue();
+                if (found.Contains(assembly))
                 {
                     continue;
                 }
-                Type[] types;
-                try
+                found.Add(assembly);
+                foreach (var name in assembly.GetReferencedAssemblies())
                 {
-                    types = assembly.GetTypes();
-                }
-                catch (Exception)
-                {
-                    continue;
-                }
-                foreach (var type in types)
-                {
-                    foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    var referenced = Assembly.Load(name);
+                    if (IsScript(referenced))
                     {
-                        if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false))
-                        {
-                            method.Invoke(null, null);
-                        }
+                        scripts.Enqueue(referenced);
                     }
                 }
+            }
+            var methods = found.SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false));
+            foreach (var method in methods.ToList())
+            {
+                method.Invoke(null, null);
             }
         }
     }

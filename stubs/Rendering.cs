@@ -3,6 +3,7 @@
 // gizmo lines and spheres and debug lines are recorded in EngineDriver's lists for the last
 // frame, buffers keep the data given to them, and texture copies copy pixels.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -218,13 +219,17 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        // Property values and keywords are not kept: nothing is rendered.
+        internal readonly Dictionary<string, ComputeBuffer> buffers = new Dictionary<string, ComputeBuffer>();
+
+        // Colours, textures and keywords are not kept: nothing is rendered. Buffers are kept so a
+        // draw call records the data it would read.
         public void SetColor(string name, Color value)
         {
         }
 
         public void SetBuffer(string name, ComputeBuffer value)
         {
+            buffers[name] = value;
         }
 
         public void SetTexture(string name, Texture value)
@@ -250,7 +255,7 @@ namespace UnityEngine
 
     public sealed class ComputeBuffer : IDisposable
     {
-        Array data;
+        internal Array data;
 
         public int count { get; }
         public int stride { get; }
@@ -276,9 +281,6 @@ namespace UnityEngine
             this.data = copy;
         }
 
-        // The stand-in's own: the elements given to the last SetData.
-        public T[] GetRecordedData<T>() => (T[])data?.Clone();
-
         public void Dispose()
         {
             data = null;
@@ -296,7 +298,8 @@ namespace UnityEngine
                 pass = material == null ? -1 : Material.currentPass,
                 topology = topology,
                 vertexCount = vertexCount,
-                instanceCount = instanceCount
+                instanceCount = instanceCount,
+                buffers = material?.buffers.ToDictionary(b => b.Key, b => b.Value.data)
             });
         }
 

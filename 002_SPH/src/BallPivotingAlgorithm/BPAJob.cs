@@ -123,7 +123,7 @@ namespace BallPivotingAlgorithm
                 var triangle = new Triangle(e, index);
                 if (triangle.CalculateCircumsphereCenter(ballRadius, points, out var center, out _))
                 {
-                    var angle = Geometry.GetAngle360(adjacentCenter - midPoint, center - midPoint, points[e.j] - points[e.i]);
+                    var angle = Geometry.GetAngle360(adjacentCenter - midPoint, center - midPoint, points[e.i] - points[e.j]);
                     angle = math.radians(angle);
                     // Keeps the smallest positive pivot angle around the edge, which is the first
                     // point the rolling ball hits.
