@@ -91,13 +91,14 @@ public static class Program
                 break;
             case "geometry":
                 Geometry();
-                return 0;
+                break;
             default:
                 Console.WriteLine($"unknown scene {args[0]}");
                 return 1;
         }
 
-        Print();
+        if (Time.frameCount > 0)
+            Print();
         EngineDriver.Reset();
         return 0;
     }

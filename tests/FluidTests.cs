@@ -70,6 +70,7 @@ public class FluidTests : SceneTests
             fluid.velocities[1] = new float4(0, -30, 30, 0);
             fluid.Update(1 / 60f, 1);
             InsideBox(fluid, settings.box);
+            Assert.True(fluid.velocities[0].x < 0 && fluid.velocities[1].y > 0 && fluid.velocities[1].z < 0);
             Assert.Equal(0, fluid.pairs.Length);
         }
         finally

@@ -26,6 +26,15 @@ public unsafe class XDrawTests : SceneTests
 
     static readonly Mesh Quad = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.one, Vector3.up }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
 
+    static readonly Mesh Cloud = PointCloud();
+
+    static Mesh PointCloud()
+    {
+        var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.one } };
+        mesh.SetIndices(new[] { 2, 0 }, MeshTopology.Points, 0);
+        return mesh;
+    }
+
     public static IEnumerable<object[]> Shapes() => new (string, Action, int)[]
     {
         ("Line", () => XDraw.Line(Vector3.zero, Vector3.one), 1),
@@ -92,9 +101,12 @@ public unsafe class XDrawTests : SceneTests
             XDraw.Point3D(Vector3.one, 0.5f);
             XDraw.Icon(Vector3.zero, 1, 16);
             XDraw.Icon3D(Vector3.one, 0, 2.5f);
+            XDraw.Mesh(Quad, true);
+            XDraw.Mesh(Cloud);
         });
         var points = Data<XPoint>(calls.Single(c => c.shader == "XDraw/Point" && c.pass == 0), "_Points");
-        Assert.Equal(new[] { -256, 64 }, points.Select(p => (int)(short)(p.radiusAndMatrixIndex >> 16)));
+        Assert.Equal(new[] { -256, 64 }, points.Take(2).Select(p => (int)(short)(p.radiusAndMatrixIndex >> 16)));
+        Assert.Equal(Quad.vertices.Concat(new[] { Vector3.one, Vector3.zero }), points.Skip(2).Select(p => p.center));
         var icons = Data<Icon>(calls.Single(c => c.shader == "XDraw/Icon" && c.pass == 0), "_Points");
         Assert.Equal(new[] { (-2, 256u), (0, 40u) }, icons.Select(i => (i.iconIndex, i.sizeAndMatrixIndex >> 16)));
     }
@@ -171,13 +183,18 @@ public unsafe class XDrawTests : SceneTests
             XDraw.Line(Vector3.zero, Vector3.up);
             XDraw.Pop();
             XDraw.Line(Vector3.zero, Vector3.up);
+            XDraw.Matrix = moved;
+            XDraw.Line(Vector3.zero, Vector3.up);
         }).First(c => c.shader == "XDraw/Line");
-        Assert.Equal(new[] { Matrix4x4.identity, moved, Matrix4x4.identity }, Data<Matrix4x4>(call, "_Matrices"));
-        Assert.Equal(new[] { (0u, 16u, 255), (1u, 48u, 0), (2u, 16u, 255) },
-            Data<XLine>(call, "_Points").Select(l => (l.thicknessAndMatrixIndex & 0xffff, l.thicknessAndMatrixIndex >> 16, (int)l.color.g)));
+        var matrices = new[] { Matrix4x4.identity, moved, Matrix4x4.identity, moved };
+        var lines = new[] { (0u, 16u, 255), (1u, 48u, 0), (2u, 16u, 255), (3u, 16u, 255) };
+        Assert.Equal(matrices, Data<Matrix4x4>(call, "_Matrices"));
+        Assert.Equal(lines, Data<XLine>(call, "_Points").Select(l => (l.thicknessAndMatrixIndex & 0xffff, l.thicknessAndMatrixIndex >> 16, (int)l.color.g)));
 
         EngineDriver.Frame();
-        Assert.Empty(EngineDriver.DrawCalls.Where(c => c.shader == "XDraw/Line" && c.vertexCount != 3));
+        call = EngineDriver.DrawCalls.First(c => c.shader == "XDraw/Line");
+        Assert.Equal(matrices, Data<Matrix4x4>(call, "_Matrices"));
+        Assert.Equal(lines, Data<XLine>(call, "_Points").Select(l => (l.thicknessAndMatrixIndex & 0xffff, l.thicknessAndMatrixIndex >> 16, (int)l.color.g)));
         Assert.Throws<InvalidOperationException>(() => XDraw.Pop());
     }
 

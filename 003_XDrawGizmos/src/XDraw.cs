@@ -200,6 +200,7 @@ namespace XDrawGizmos
             // before any Matrix assignment use index 0.
             matrices.Clear();
             matrices.Append(Matrix4x4.identity);
+            matrix = Matrix4x4.identity;
         }
 
         void OnRenderObject()
@@ -256,12 +257,7 @@ namespace XDrawGizmos
                 // Vertices are read again for every submesh although they are shared. The static
                 // lists are reused to avoid allocations, so this method is not reentrant.
                 mesh.GetVertices(vertices);
-                // For Points topology indices are not fetched, so the list still holds whatever
-                // the previous submesh or call left in it.
-                if (meshTopology != MeshTopology.Points)
-                {
-                    mesh.GetIndices(indices, sub);
-                }
+                mesh.GetIndices(indices, sub);
 
                 Mesh(vertices, indices, meshTopology);
                 if (drawVertices && meshTopology != MeshTopology.Points)

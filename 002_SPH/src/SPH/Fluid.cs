@@ -228,7 +228,7 @@ namespace SPH
                     {
                         positions = positions,
                         velocities = velocities,
-                        bounce = -0.5f,
+                        bounce = 0.5f,
                         container = settings.box
                     };
                     handle = boxCollisionJob.Schedule(activeParticles, 100, handle);
