@@ -100,8 +100,14 @@ public class BallPivotingTests : SceneTests
     }
 
     [Fact]
-    public void IterationLimitAndMissingSeed()
+    public void SeedsAndIterationLimit()
     {
+        var seedPoints = Native(new[] { new float3(0, 1, 0), new float3(0.3f, 0.9f, 0), new float3(0, 0.9f, 0.3f), new float3(0.1f, 0.75f, 0.1f) });
+        var seed = new BPAJob { points = seedPoints, ballRadius = 0.3f, neighbours = new NativeList<ushort>(Allocator.TempJob) };
+        Assert.Equal(new Triangle(0, 1, 2).Reversed, seed.FindSeedTriangle());
+        seed.neighbours.Dispose();
+        seedPoints.Dispose();
+
         var (job, triangles, front) = Mesh(Sphere(50), 0.7f, 0);
         Assert.Equal((1, 3, 0), (triangles.Length, front, job.iteration));
         (job, triangles, front) = Mesh(Sphere(50), 0.7f, 5);
