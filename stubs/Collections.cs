@@ -58,16 +58,8 @@ namespace Unity.Collections
 
         public T this[int index]
         {
-            get
-            {
-                if ((uint)index >= (uint)length) throw CollectionsMemory.OutOfRange(index, length);
-                return ((T*)buffer)[index];
-            }
-            set
-            {
-                if ((uint)index >= (uint)length) throw CollectionsMemory.OutOfRange(index, length);
-                ((T*)buffer)[index] = value;
-            }
+            get => CollectionsMemory.At<T>(buffer, length, index);
+            set => CollectionsMemory.At<T>(buffer, length, index) = value;
         }
 
         public NativeSlice<T> Slice(int start, int length)
@@ -108,16 +100,8 @@ namespace Unity.Collections
 
         public T this[int index]
         {
-            get
-            {
-                if ((uint)index >= (uint)length) throw CollectionsMemory.OutOfRange(index, length);
-                return ((T*)buffer)[index];
-            }
-            set
-            {
-                if ((uint)index >= (uint)length) throw CollectionsMemory.OutOfRange(index, length);
-                ((T*)buffer)[index] = value;
-            }
+            get => CollectionsMemory.At<T>(buffer, length, index);
+            set => CollectionsMemory.At<T>(buffer, length, index) = value;
         }
     }
 
@@ -150,16 +134,8 @@ namespace Unity.Collections
 
         public T this[int index]
         {
-            get
-            {
-                if ((uint)index >= (uint)list->length) throw CollectionsMemory.OutOfRange(index, list->length);
-                return ((T*)list->data)[index];
-            }
-            set
-            {
-                if ((uint)index >= (uint)list->length) throw CollectionsMemory.OutOfRange(index, list->length);
-                ((T*)list->data)[index] = value;
-            }
+            get => CollectionsMemory.At<T>(list->data, list->length, index);
+            set => CollectionsMemory.At<T>(list->data, list->length, index) = value;
         }
 
         public void Add(T value)
@@ -183,9 +159,8 @@ namespace Unity.Collections
 
         public void RemoveAtSwapBack(int index)
         {
-            if ((uint)index >= (uint)list->length) throw CollectionsMemory.OutOfRange(index, list->length);
             var last = list->length - 1;
-            ((T*)list->data)[index] = ((T*)list->data)[last];
+            CollectionsMemory.At<T>(list->data, list->length, index) = ((T*)list->data)[last];
             list->length = last;
         }
 
@@ -457,6 +432,13 @@ namespace Unity.Collections.LowLevel.Unsafe
         public static void CheckAllocator(Allocator allocator)
         {
             if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
+        }
+
+        // The element at index, checked against length as the engine's editor checks do.
+        public static ref T At<T>(void* buffer, int length, int index) where T : unmanaged
+        {
+            if ((uint)index >= (uint)length) throw OutOfRange(index, length);
+            return ref ((T*)buffer)[index];
         }
 
         public static IndexOutOfRangeException OutOfRange(int index, int length)

@@ -14,8 +14,6 @@ public class BallPivotingTests : SceneTests
 {
     static DrawCall Call(string shader, int pass = 0) => EngineDriver.DrawCalls.Single(c => c.shader == shader && c.pass == pass);
 
-    static T[] Data<T>(DrawCall call) => (T[])call.buffers["_Points"];
-
     /// <summary>
     /// Runs the job as BallPivotingDemo does and hands back the job and its triangles.
     /// </summary>
@@ -162,7 +160,7 @@ public class KernelDemoTests : SceneTests
         demo.h = 1.5f;
         EngineDriver.Frame();
         Assert.Equal(32, EngineDriver.DrawCalls.Single(c => c.shader == "XDraw/Line" && c.pass == 0).vertexCount);
-        var points = (XPoint[])EngineDriver.DrawCalls.Single(c => c.shader == "XDraw/Point" && c.pass == 0).buffers["_Points"];
+        var points = Data<XPoint>(EngineDriver.DrawCalls.Single(c => c.shader == "XDraw/Point" && c.pass == 0));
         Assert.Equal(600, points.Length);
 
         Func<float, float> value, laplacian;

@@ -29,6 +29,8 @@ public abstract class SceneTests
 {
     protected SceneTests() => EngineDriver.Reset();
 
+    protected static T[] Data<T>(DrawCall call, string buffer = "_Points") => (T[])call.buffers[buffer];
+
     protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
 }

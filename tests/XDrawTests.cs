@@ -22,8 +22,6 @@ public unsafe class XDrawTests : SceneTests
         return EngineDriver.DrawCalls.ToArray();
     }
 
-    static T[] Data<T>(DrawCall call, string buffer) => (T[])call.buffers[buffer];
-
     static readonly Mesh Quad = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.one, Vector3.up }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
 
     static readonly Mesh Cloud = PointCloud();
