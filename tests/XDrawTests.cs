@@ -11,12 +11,11 @@ using XVertex = XDrawGizmos.Vertex;
 public unsafe class XDrawTests : SceneTests
 {
     /// <summary>
-    /// Places XDraw in the scene, as a scene would, and a script that draws in its Update; returns
-    /// the recorded draw calls of the frame that follows.
+    /// Places a script that draws in its Update, whose first call autocreates XDraw as in every
+    /// example scene; returns the recorded draw calls of the frame that follows.
     /// </summary>
     static DrawCall[] Frame(Action draw)
     {
-        _ = XDraw.Instance;
         new GameObject().AddComponent<Script>().update = draw;
         EngineDriver.Frame();
         return EngineDriver.DrawCalls.ToArray();
@@ -156,12 +155,15 @@ public unsafe class XDrawTests : SceneTests
                 XDraw.Lines(p3, 4, n16, 6, 1, Color.red);
                 XDraw.Lines(p4, 3, n32, 4, 1, Color.red);
                 XDraw.Lines(p4, 3, n16, 0, 1, Color.red);
+                XDraw.Lines(p3 + 2, 2, n32, 2, 1, Color.red);
+                XDraw.Lines(p3 + 2, 2, n16, 2, 1, Color.red);
             }
         }).Where(c => c.pass == 0).ToArray();
-        Assert.Equal(new[] { ("XDraw/BatchedLines", 2), ("XDraw/BatchedLines", 3), ("XDraw/BatchedLines", 2), ("XDraw/BatchedPoints", 6), ("XDraw/BatchedPoints", 3) },
+        Assert.Equal(new[] { ("XDraw/BatchedLines", 3), ("XDraw/BatchedLines", 4), ("XDraw/BatchedLines", 2), ("XDraw/BatchedPoints", 6), ("XDraw/BatchedPoints", 3) },
             calls.Select(c => (c.shader, c.vertexCount)));
-        Assert.Equal(new[] { 1u, 2u }, Data<Line32>(calls[0], "_Indices").Select(l => l.end));
-        Assert.Equal(v3, Data<Vector3>(calls[1], "_Positions"));
+        Assert.Equal(new[] { 1u, 2u, 5u }, Data<Line32>(calls[0], "_Indices").Select(l => l.end));
+        Assert.Equal(4u | 5u << 16, Data<Line16>(calls[1], "_Indices").Last().startAndEnd);
+        Assert.Equal(v3.Concat(v3.Skip(2)), Data<Vector3>(calls[1], "_Positions"));
         Assert.Equal(v4, Data<Vector4>(calls[4], "_Positions"));
         var radii = Data<PointExtra>(calls[3], "_Extras").Select(e => (short)(e.radiusAndMatrixIndex >> 16)).Distinct();
         Assert.Equal(new short[] { -256, 64 }, radii);
@@ -199,6 +201,8 @@ public unsafe class XDrawTests : SceneTests
     [Fact]
     public void BuffersGrowPastTheirFirstCapacity()
     {
+        var positions = new Vector3[20000];
+        var indices = Enumerable.Range(0, 20000).Select(i => (ushort)i).ToArray();
         var calls = Frame(() =>
         {
             for (var i = 0; i < 40000; i++)
@@ -206,9 +210,18 @@ public unsafe class XDrawTests : SceneTests
                 XDraw.Matrix = Matrix4x4.TRS(new Vector3(i % 10, 0, 0), Quaternion.identity, Vector3.one);
                 XDraw.Line(Vector3.zero, Vector3.up);
             }
-        });
+            fixed (Vector3* p = positions)
+            fixed (ushort* n = indices)
+            {
+                XDraw.Lines(p, 20000, n, 20000, 1, Color.red);
+                XDraw.Points(p, 20000, 1, Color.red);
+            }
+        }).Where(c => c.pass == 0).ToArray();
         Assert.Equal(40000, calls[0].vertexCount);
         Assert.Equal(40000, Data<Matrix4x4>(calls[0], "_Matrices").Length);
+        Assert.Equal(40000, Data<XLine>(calls[0]).Length);
+        Assert.Equal((10000, 20000), (Data<Line16>(calls[1], "_Indices").Length, Data<Vector3>(calls[1], "_Positions").Length));
+        Assert.Equal(20000, Data<PointExtra>(calls[2], "_Extras").Length);
 
         EngineDriver.Reset();
         _ = XDraw.Instance;

@@ -48,7 +48,8 @@ namespace XDrawGizmos {
 
 			// The new buffer is created before the old one is disposed and keeps the same stride,
 			// so the element layout the shader reads does not change. Any material binding still
-			// points at the disposed buffer until the buffer is assigned again.
+			// points at the disposed buffer until the buffer is assigned again, so SetBuffers grows
+			// the buffers before it binds them.
 			var newBuffer = new ComputeBuffer(newLength, buffer.stride);
 			buffer.Dispose();
 			buffer = newBuffer;
@@ -92,6 +93,7 @@ namespace XDrawGizmos {
 			// The material can be destroyed from outside, for example on a domain or scene reload,
 			// so it is rebuilt before any buffers are bound to it.
 			if (material == null) RecreateMaterial();
+			EnsureCapacity(ref computeBuffer, primitives.Size);
 			material.SetBuffer("_Points", computeBuffer);
 			material.SetBuffer("_Matrices", matrixBuffer);
 		}
@@ -144,6 +146,8 @@ namespace XDrawGizmos {
 			extraBuffer = new UnsafeBuffer<LineExtra>();
 			var vertexSize = Marshal.SizeOf<TVertex>();
 			var indexSize = Marshal.SizeOf<TIndex>();
+			// Each pair holds two indices
+			bytesPerIndex = indexSize / 2;
 			var extraSize = Marshal.SizeOf<LineExtra>();
 			positionComputeBuffer = new ComputeBuffer(1024*vertexSize, vertexSize);
 			indexComputeBuffer = new ComputeBuffer(1024*indexSize, indexSize);
@@ -155,11 +159,11 @@ namespace XDrawGizmos {
 		}
 
 		/// <summary>
-		/// Each call appends one batch of lines. The indices are copied unchanged, so they must
-		/// already refer to positions as stored in positionBuffer. They are not offset by the count
-		/// of positions appended earlier.
+		/// Each call appends one batch of lines. The indices refer to this batch's positions, so
+		/// they are offset by the count of positions appended earlier.
 		/// </summary>
 		public unsafe void AppendMany (TVertex* positions, int positionCount, TIndex* indices, int lineCount, Color32 color, float thickness, int matrixIndex) {
+			var offset = (uint)positionBuffer.Size;
 			// Allocate space for the new positions and indices
 			positionBuffer.EnsureExtraSpace(positionCount);
 			// EnsureExtraSpace may reallocate, so firstFree is only read after it returns. Reading
@@ -169,6 +173,11 @@ namespace XDrawGizmos {
 
 			indexBuffer.EnsureExtraSpace(lineCount);
 			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(indexBuffer.firstFree, indices, sizeof(TIndex)*lineCount);
+			// The pairs are offset as 32-bit words: a Line16 packs both 16-bit indices in one word,
+			// a Line32 holds one index per word.
+			var words = (uint*)indexBuffer.firstFree;
+			var step = bytesPerIndex == 2 ? offset + (offset << 16) : offset;
+			for (int i = 0; i < sizeof(TIndex)*lineCount/4; i++) words[i] += step;
 			indexBuffer.Size += lineCount;
 
 			extraBuffer.EnsureExtraSpace(lineCount);
@@ -194,6 +203,11 @@ namespace XDrawGizmos {
 		/// <summary>Assigns the shared matrix buffer to this renderer</summary>
 		public override void SetBuffers (ComputeBuffer matrixBuffer) {
 			if (material == null) RecreateMaterial();
+			// Capacity must be ensured before SetData. Growing the buffer after the upload would
+			// discard the data.
+			EnsureCapacity(ref positionComputeBuffer, positionBuffer.Size);
+			EnsureCapacity(ref indexComputeBuffer, indexBuffer.Size);
+			EnsureCapacity(ref extraComputeBuffer, extraBuffer.Size);
 			material.SetBuffer("_Positions", positionComputeBuffer);
 			material.SetBuffer("_Indices", indexComputeBuffer);
 			material.SetBuffer("_Extras", extraComputeBuffer);
@@ -206,11 +220,6 @@ namespace XDrawGizmos {
 		/// unless <see cref="Clear"/> is called in between.
 		/// </summary>
 		public override void Render (bool visibleThroughObstacles, bool doubleSided) {
-			// Capacity must be ensured before SetData. Growing the buffer after the upload would
-			// discard the data.
-			EnsureCapacity(ref positionComputeBuffer, positionBuffer.Size);
-			EnsureCapacity(ref indexComputeBuffer, indexBuffer.Size);
-			EnsureCapacity(ref extraComputeBuffer, extraBuffer.Size);
 			positionComputeBuffer.SetData(positionBuffer.AsNativeArray());
 			indexComputeBuffer.SetData(indexBuffer.AsNativeArray());
 			extraComputeBuffer.SetData(extraBuffer.AsNativeArray());
@@ -289,6 +298,10 @@ namespace XDrawGizmos {
 		/// <summary>Assigns the shared matrix buffer to this renderer</summary>
 		public override void SetBuffers (ComputeBuffer matrixBuffer) {
 			if (material == null) RecreateMaterial();
+			// All buffers are grown first and then uploaded, the same order used by the line
+			// renderer.
+			EnsureCapacity(ref positionComputeBuffer, positionBuffer.Size);
+			EnsureCapacity(ref extraComputeBuffer, extraBuffer.Size);
 			material.SetBuffer("_Positions", positionComputeBuffer);
 			material.SetBuffer("_Extras", extraComputeBuffer);
 			material.SetBuffer("_Matrices", matrixBuffer);
@@ -300,10 +313,6 @@ namespace XDrawGizmos {
 		/// unless <see cref="Clear"/> is called in between.
 		/// </summary>
 		public override void Render (bool visibleThroughObstacles, bool doubleSided) {
-			// All buffers are grown first and then uploaded, the same order used by the line
-			// renderer.
-			EnsureCapacity(ref positionComputeBuffer, positionBuffer.Size);
-			EnsureCapacity(ref extraComputeBuffer, extraBuffer.Size);
 			positionComputeBuffer.SetData(positionBuffer.AsNativeArray());
 			extraComputeBuffer.SetData(extraBuffer.AsNativeArray());
 			material.SetPass(0);

@@ -43,7 +43,6 @@ namespace XDrawGizmos {
 			// called after it was destroyed.
 			if (material == null) RecreateMaterial();
 			material.SetTexture("_Icons", icons);
-			EnsureCapacity(ref computeBuffer, primitives.Size);
 			computeBuffer.SetData(primitives.AsNativeArray());
 			material.SetPass(0);
 			Graphics.DrawProceduralNow(MeshTopology.Points, primitives.Size, 1);

@@ -59,7 +59,6 @@ namespace XDrawGizmos {
 		/// unless <see cref="Clear"/> is called in between.
 		/// </summary>
 		public override void Render (bool visibleThroughObstacles, bool doubleSided) {
-			EnsureCapacity(ref computeBuffer, primitives.Size);
 			computeBuffer.SetData(primitives.AsNativeArray());
 			material.SetPass(0);
 			Graphics.DrawProceduralNow(MeshTopology.Points, primitives.Size, 1);

@@ -34,7 +34,6 @@ namespace XDrawGizmos {
 		/// unless <see cref="Clear"/> is called in between.
 		/// </summary>
 		public override void Render (bool visibleThroughObstacles, bool doubleSided) {
-			EnsureCapacity(ref computeBuffer, primitives.Size);
 			computeBuffer.SetData(primitives.AsNativeArray());
 			// Passes 0 and 1 are used for double-sided triangles and passes 2 and 3 for
 			// single-sided ones. Within each pair, the second pass is the through-obstacles draw.

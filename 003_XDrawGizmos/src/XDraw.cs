@@ -46,9 +46,10 @@ namespace XDrawGizmos
         /// <summary>
         /// Only a changed matrix is appended, so repeated assignments of the same value do not grow
         /// the buffer. Draw calls record matrices.Size - 1, meaning each primitive uses whichever
-        /// matrix was set most recently.
+        /// matrix was set most recently. Instance is touched before the comparison, so the OnEnable
+        /// of an autocreated component cannot reset the matrix after it.
         /// </summary>
-        public static Matrix4x4 Matrix { get => matrix; set { if (!value.Equals(matrix)) { matrix = value; Instance.matrices.Append(value); } } }
+        public static Matrix4x4 Matrix { get => matrix; set { var xdraw = Instance; if (!value.Equals(matrix)) { matrix = value; xdraw.matrices.Append(value); } } }
 
 #pragma warning disable
         static readonly List<Vector3> vertices = new();
@@ -157,8 +158,10 @@ namespace XDrawGizmos
             Thickness = 1;
             Radius = 2f;
             Radius3D = 0.05f;
-            // The field is assigned directly rather than through Matrix, so nothing is appended to
-            // the matrix list here; Update seeds the list with identity instead.
+            // The list starts with identity at index 0, as Update leaves it, so a component created
+            // during another script's Update draws that frame like any later one.
+            matrices.Clear();
+            matrices.Append(Matrix4x4.identity);
             matrix = Matrix4x4.identity;
 
             // OnRenderObject draws nothing until every buffer above exists, and OnDisable clears
