@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using privivio;
@@ -10,8 +12,9 @@ using Plane = privivio.Plane;
 
 /// <summary>
 /// The start: does the host's part for one scene. It builds in code what the scene would hold,
-/// runs frames through the engine stand-in's driver, presses keys given as KEY@FRAME (KEY may join
-/// keys with +, e.g. LeftShift+R@10), destroys the objects and prints what came back.
+/// sets the inspector values given as FIELD=VALUE on the scene's component, runs frames through the
+/// engine stand-in's driver, presses keys given as KEY@FRAME (KEY may join keys with +, e.g.
+/// LeftShift+R@10), destroys the objects and prints what came back.
 /// </summary>
 public static class Program
 {
@@ -25,12 +28,13 @@ public static class Program
     {
         if (args.Length == 0)
         {
-            Console.WriteLine("usage: example fluid|kernel|ballpivoting|spline|splineindex|normals|nextframe|geometry [frames] [KEY@FRAME ...]");
+            Console.WriteLine("usage: example fluid|kernel|ballpivoting|spline|splineindex|normals|nextframe|geometry [frames] [KEY@FRAME ...] [FIELD=VALUE ...]");
             return 1;
         }
 
         var frames = args.Length > 1 ? int.Parse(args[1]) : 120;
-        var keys = args.Skip(2).Select(a => a.Split('@'))
+        var fields = args.Skip(2).Where(a => a.Contains('=')).ToArray();
+        var keys = args.Skip(2).Where(a => !a.Contains('=')).Select(a => a.Split('@'))
             .ToLookup(a => int.Parse(a[1]), a => a[0].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k)));
 
         switch (args[0])
@@ -40,23 +44,30 @@ public static class Program
                 camera.AddComponent<Camera>();
                 camera.transform.position = new Vector3(0, 0, -3);
                 var text = new GameObject("Stats").AddComponent<UnityEngine.UI.Text>();
-                new GameObject("Fluid").AddComponent<FluidDemo>();
+                if (!Inspect(new GameObject("Fluid").AddComponent<FluidDemo>(), fields))
+                    return 1;
                 Run(frames, keys);
                 Console.WriteLine($"Text:\n{text.text}");
                 Console.WriteLine($"Camera z: {camera.transform.position.z:F2}");
                 break;
             case "kernel":
-                new GameObject("Kernel").AddComponent<KernelDemo>();
+                if (!Inspect(new GameObject("Kernel").AddComponent<KernelDemo>(), fields))
+                    return 1;
                 Run(frames, keys);
                 break;
             case "ballpivoting":
-                new GameObject("Ball Pivoting").AddComponent<BallPivotingDemo>().triCount = 200;
+                var pivoting = new GameObject("Ball Pivoting").AddComponent<BallPivotingDemo>();
+                pivoting.triCount = 200;
+                if (!Inspect(pivoting, fields))
+                    return 1;
                 Run(frames, keys);
                 break;
             case "spline":
                 var wrapper = new GameObject("Spline").AddComponent<SplineWrapper>();
                 wrapper.spline.nodes[1] = new Vector3(1, 1, 0);
                 wrapper.spline.nodes.Add(new Vector3(2, 0, 0));
+                if (!Inspect(wrapper, fields))
+                    return 1;
                 for (var i = 0; i < frames; i += 10)
                 {
                     Run(10, keys, i);
@@ -65,6 +76,8 @@ public static class Program
                 }
                 break;
             case "splineindex":
+                if (!Inspect(null, fields))
+                    return 1;
                 var spline = new GameObject("Spline").AddComponent<SplineComponent>();
                 spline.points.AddRange(new[] { new Vector3(-1, 0, 0), Vector3.zero, new Vector3(1, 1, 0), new Vector3(2, 0, 0), new Vector3(3, 0, 0) });
                 var index = new SplineIndex(spline);
@@ -78,10 +91,14 @@ public static class Program
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 go.transform.position = new Vector3(0, 0, 2);
                 var normals = go.AddComponent<DebugDrawNormal>();
+                if (!Inspect(normals, fields))
+                    return 1;
                 Run(frames, keys);
                 Console.WriteLine($"vertices: {normals.vertexCount}, normals: {normals.normalCount}");
                 break;
             case "nextframe":
+                if (!Inspect(null, fields))
+                    return 1;
                 Run(1, keys);
                 var queued = Time.frameCount;
                 NextFrameHelper.Enqueue(() => Console.WriteLine($"action queued on frame {queued} ran on frame {Time.frameCount}"));
@@ -90,6 +107,8 @@ public static class Program
                 Run(frames - 1, keys, 1);
                 break;
             case "geometry":
+                if (!Inspect(null, fields))
+                    return 1;
                 Geometry();
                 break;
             default:
@@ -101,6 +120,51 @@ public static class Program
             Print();
         EngineDriver.Reset();
         return 0;
+    }
+
+    /// <summary>
+    /// Sets the inspector values FIELD=VALUE on the scene's component (null where the scene has
+    /// none), a dotted name reaching into a field's own fields. The engine applies them before
+    /// OnEnable, which AddComponent has already run, so the component is enabled again to read
+    /// them. A name that no field has is reported, and false returned.
+    /// </summary>
+    static bool Inspect(MonoBehaviour component, string[] fields)
+    {
+        foreach (var field in fields)
+        {
+            var nameAndValue = field.Split(new[] { '=' }, 2);
+            if (!Set(component, nameAndValue[0].Split('.'), nameAndValue[1]))
+            {
+                Console.WriteLine($"unknown field {nameAndValue[0]}");
+                return false;
+            }
+        }
+        if (fields.Length > 0)
+        {
+            component.enabled = false;
+            component.enabled = true;
+        }
+        return true;
+    }
+
+    // Sets the field that path names in target, read as the field's type; a struct on the way is
+    // set back into its holder.
+    static bool Set(object target, string[] path, string value)
+    {
+        var field = target?.GetType().GetField(path[0]);
+        if (field == null)
+            return false;
+        if (path.Length == 1)
+        {
+            var type = field.FieldType;
+            field.SetValue(target, type.IsEnum ? Enum.Parse(type, value) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
+            return true;
+        }
+        var inner = field.GetValue(target);
+        if (!Set(inner, path.Skip(1).ToArray(), value))
+            return false;
+        field.SetValue(target, inner);
+        return true;
     }
 
     static void Run(int frames, ILookup<int, IEnumerable<KeyCode>> keys, int first = 0)
@@ -119,10 +183,26 @@ public static class Program
     {
         Console.WriteLine($"Draw calls of frame {Time.frameCount}:");
         foreach (var call in EngineDriver.DrawCalls)
-            Console.WriteLine($"  {call.shader} pass {call.pass}: {call.topology}, {call.vertexCount} vertices");
+            Console.WriteLine($"  {call.shader} pass {call.pass}: {call.topology}, {call.vertexCount} vertices, data {Fingerprint(call)}");
         Console.WriteLine($"Gizmo lines: {EngineDriver.GizmoLines.Count}, spheres: {EngineDriver.GizmoSpheres.Count}, debug lines: {EngineDriver.DebugLines.Count}");
         foreach (var line in EngineDriver.GizmoLines.Take(2).Concat(EngineDriver.DebugLines.Take(2)))
             Console.WriteLine($"  {line.from} -> {line.to}");
+    }
+
+    // A short fingerprint of the buffer data a draw call read, so that two runs can be compared.
+    static string Fingerprint(DrawCall call)
+    {
+        var hash = 2166136261;
+        foreach (var data in call.buffers.OrderBy(b => b.Key).Select(b => b.Value).Where(d => d != null))
+        {
+            var bytes = new byte[Marshal.SizeOf(data.GetType().GetElementType()) * data.Length];
+            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            Marshal.Copy(handle.AddrOfPinnedObject(), bytes, 0, bytes.Length);
+            handle.Free();
+            foreach (var b in bytes)
+                hash = (hash ^ b) * 16777619u;
+        }
+        return hash.ToString("x8");
     }
 
     static void Geometry()
