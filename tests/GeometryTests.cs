@@ -46,6 +46,8 @@ public class GeometryTests
         Near(new float3(0, 0, 1), Geometry.CalculateForward(new float3(1, 0, 0), new float3(0, 1, 0)));
         Near(new float3(1, 0, 0), Geometry.CalculateRight(new float3(0, 1, 0), new float3(0, 0, 1)));
         Assert.True(Geometry.AreParallel(v, -2 * v));
+        var odd = new float3(0.1f, 0.2f, 0.3f);
+        Assert.True(Geometry.AreParallel(odd, 3 * odd) && Geometry.AreParallel(odd.xy, -3 * odd.xy));
         Assert.True(Geometry.ArePerpendicular(new float2(1, 1), new float2(1, -1)));
     }
 
@@ -138,6 +140,8 @@ public class GeometryTests
         Assert.Equal(1f, s.GetDistance(new float3(2, 0, 1)), 4);
         Assert.Equal(1f, s.GetDistance(new Segment(new float3(1, 1, -1), new float3(1, 1, 1))), 4);
         Assert.Equal(2f, s.GetDistance(new Segment(new float3(6, 0, -1), new float3(6, 0, 1))), 4);
+        Assert.Equal(2f, s.GetDistance(new Segment(new float3(6, 0, 0), new float3(8, 0, 0))), 4);
+        Assert.Equal(math.sqrt(5), s.GetDistance(new Segment(new float3(8, 1, 0), new float3(6, 1, 0))), 4);
         Near(new float3(1, 0, 0), s.GetIntersection(new Segment(new float3(1, -1, 0), new float3(1, 1, 0))).Value);
         Assert.Null(s.GetIntersection(new Segment(new float3(5, -1, 0), new float3(5, 1, 0))));
         Assert.Null(s.GetIntersection(new Segment(new float3(1, -1, 1), new float3(1, 1, 1))));

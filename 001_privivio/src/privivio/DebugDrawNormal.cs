@@ -53,8 +53,8 @@ namespace privivio
                 // Debug lines ignore Gizmos.matrix, so the point is moved to world space by hand,
                 // while the normal line below stays local.
                 EditorUtilities.DebugDrawPoint(matrix.MultiplyPoint3x4(vertex), Color.red);
-                // Assumes normals has at least as many entries as vertices.
-                Gizmos.DrawLine(vertex, vertex + this.normals[i] * this.normalLength);
+                // A mesh without normals has an empty array, so only its points are drawn.
+                if (i < this.normals.Length) Gizmos.DrawLine(vertex, vertex + this.normals[i] * this.normalLength);
             }
 
             Gizmos.color = prevColor;

@@ -53,9 +53,9 @@ namespace privivio
                 return 0.0f;
             }
 
-            // Clamping keeps rounding just beyond ±1 from making acos return NaN.
-            float dot = math.clamp(math.dot(from, to) / denominator, -1.0f, 1.0f);
-            return math.degrees(math.acos(dot));
+            // atan2 of the cross and dot products stays exact near 0 and 180 degrees, where acos of
+            // a dot rounded just below ±1 is already off by about 0.02 degrees.
+            return math.degrees(math.atan2(math.length(math.cross(from, to)), math.dot(from, to)));
         }
 
         public static float GetAngle180(float2 from, float2 to)
@@ -66,8 +66,7 @@ namespace privivio
                 return 0.0f;
             }
 
-            float dot = math.clamp(math.dot(from, to) / denominator, -1.0f, 1.0f);
-            return math.degrees(math.acos(dot));
+            return math.degrees(math.atan2(math.abs(from.x * to.y - from.y * to.x), math.dot(from, to)));
         }
 
         /// <summary>

@@ -118,16 +118,12 @@ namespace privivio
         {
             var left = ToLine();
             var right = other.ToLine();
-            // When the lines give no closest point, the distance between the whole lines is
-            // returned.
+            // Parallel lines give no closest point; the nearest pair then involves an end point.
             var pl = left.GetClosestPoint(right);
-            if (!pl.HasValue)
-                return left.GetDistance(right);
-
-            var pLeft = pl.Value;
+            var pLeft = pl.GetValueOrDefault();
             // The line-to-line distance holds only when both closest points fall inside their
             // segments.
-            if (Contains(pLeft))
+            if (pl.HasValue && Contains(pLeft))
             {
                 var pRight = right.Project(pLeft);
                 if (other.Contains(pRight))
@@ -348,9 +344,9 @@ namespace privivio
 
         public override bool Equals(object obj) => obj is Segment && Equals((Segment)obj);
         /// <summary>
-        /// The hash uses the exact coordinates, while Equals uses PositionComparer tolerance.
+        /// Equals uses PositionComparer tolerance, so the hash is constant like the comparers' own.
         /// </summary>
-        public override int GetHashCode() => (start.GetHashCode() * 397 ^ end.GetHashCode());
+        public override int GetHashCode() => 0;
 
         public static bool operator ==(Segment left, Segment right) => left.Equals(right);
         public static bool operator !=(Segment left, Segment right) => !left.Equals(right);

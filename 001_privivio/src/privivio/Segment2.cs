@@ -288,12 +288,12 @@ namespace privivio
             return false;
         }
 
+        /// <summary>
+        /// Equals uses PositionComparer2 tolerance, so the hash is constant like the comparers' own.
+        /// </summary>
         public override int GetHashCode()
         {
-            unchecked
-            {
-                return ((start.GetHashCode() * 397) ^ end.GetHashCode());
-            }
+            return 0;
         }
 
         public static bool operator ==(Segment2 left, Segment2 right) { return left.Equals(right); }
