@@ -113,8 +113,11 @@ public class BallPivotingTests : SceneTests
         Assert.Equal(triangles.Last().k, job.targetVertex);
 
         (_, triangles, front) = Mesh(new[] { new float3(0, 0, 0), new float3(5, 0, 0), new float3(0, 5, 0) }, 0.2f, 100);
-        Assert.Equal(new[] { default(Triangle) }, triangles);
+        Assert.Empty(triangles);
         Assert.Equal(0, front);
+
+        (job, triangles, _) = Mesh(Sphere(120).Concat(Enumerable.Repeat(new float3(0, -10, 0), ushort.MaxValue)).ToArray(), 0.5f, 5);
+        Assert.Equal((6, 5), (triangles.Length, job.iteration));
     }
 
     [Fact]

@@ -95,6 +95,37 @@ public class FluidTests : SceneTests
     }
 
     [Fact]
+    public void PairsComeFromTheActiveParticlesOnly()
+    {
+        var fluid = new Fluid(600, new Settings());
+        try
+        {
+            fluid.Update(1 / 60f, 1);
+            fluid.activeParticles = 300;
+            fluid.Update(1 / 60f, 1);
+            Assert.All(Enumerable.Range(0, fluid.pairs.Length), k => Assert.True(fluid.pairs[k].b < 300));
+        }
+        finally
+        {
+            fluid.Dispose();
+        }
+
+        fluid = new Fluid(65536, new Settings());
+        try
+        {
+            for (var i = 0; i < 65536; i++)
+                fluid.positions[i] = new float4(i % 64, i / 64 % 32, i / 2048, 0) * 0.1f;
+            fluid.Update(1 / 60f, 1);
+            var last = fluid.pairs[fluid.pairs.Length - 1];
+            Assert.Equal((65534, 65535), (last.a, last.b));
+        }
+        finally
+        {
+            fluid.Dispose();
+        }
+    }
+
+    [Fact]
     public void NeighbourTableStopsAtItsLimit()
     {
         var fluid = new Fluid(200, new Settings());

@@ -109,7 +109,7 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 			XDraw.Line(p1, p2);
 		}
 		
-		// targetVertex, baseEdge, edgeS and edgeT are read back from the job copy after Run; they
+		// targetVertex, baseEdge, edgeS and edgeT are read back from the job after Execute; they
 		// index into points and show where the last pivot stopped.
 		var fp = points[job.targetVertex];
 		XDraw.Point3D(fp, pointRadius * 2, Color.red);
@@ -144,7 +144,7 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 		
 		XDraw.SolidTriangle(points[i1], points[i2], points[i3], solidColor);
 		
-		XDraw.Triangle(points[i1], points[i2], points[i3], solidColor);
+		XDraw.Triangle(points[i1], points[i2], points[i3], lineColor);
 	}
 
 	void RenderPoints() {

@@ -32,6 +32,8 @@ namespace BallPivotingAlgorithm
             // Results accumulate in the lists; the caller should clear them between runs.
             iteration = 0;
             var seedTriangle = FindSeedTriangle();
+            // Without a seed there is nothing to expand, and the lists stay empty.
+            if (seedTriangle == default) return;
             ExpandTriangulation(seedTriangle);
         }
         
@@ -173,11 +175,12 @@ namespace BallPivotingAlgorithm
             // Compares squared distances to avoid square roots.
             maxDistance *= maxDistance;
             var pointI = points[i];
-            for (ushort j = 0; j < points.Length; j++)
+            // Only the points a ushort index can name are searched.
+            for (var j = 0; j < math.min(points.Length, ushort.MaxValue + 1); j++)
             {
                 if (math.lengthsq(pointI - points[j]) < maxDistance && j != i)
                 {
-                    neighbours.Add(j);
+                    neighbours.Add((ushort) j);
                 }
             }
         }
@@ -186,11 +189,11 @@ namespace BallPivotingAlgorithm
         {
             neighbours.Clear();
             maxDistance *= maxDistance;
-            for (ushort j = 0; j < points.Length; j++)
+            for (var j = 0; j < math.min(points.Length, ushort.MaxValue + 1); j++)
             {
                 if (math.lengthsq(center - points[j]) < maxDistance && !e.Contains(j))
                 {
-                    neighbours.Add(j);
+                    neighbours.Add((ushort) j);
                 }
             }
         }
@@ -200,7 +203,7 @@ namespace BallPivotingAlgorithm
             // Needs at least one point; an empty slice fails here.
             var max = points[0].y;
             var index = 0;
-            for (var i = 1; i < points.Length; i++)
+            for (var i = 1; i < math.min(points.Length, ushort.MaxValue + 1); i++)
             {
                 var pos = points[i];
                 if (pos.y > max)
@@ -233,7 +236,7 @@ namespace BallPivotingAlgorithm
                     }
                 }
             }
-            // default is triangle (0, 0, 0) when no seed exists; expansion still starts from it.
+            // default is triangle (0, 0, 0) when no seed exists; Execute then stops.
             return default;
         }
         

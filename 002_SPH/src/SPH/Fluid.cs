@@ -166,7 +166,8 @@ namespace SPH
                 var fillPairsJob = new FillPairsJob
                 {
                     table = neighbourTable,
-                    pairs = pairs
+                    pairs = pairs,
+                    count = activeParticles
                 };
                 // Pairs only read the neighbour table, so they run alongside the forces and
                 // integration jobs and are joined just before Complete.
@@ -277,15 +278,18 @@ namespace SPH
     {
         [ReadOnly] public NativeArray<ushort> table;
         public NativeList<Pair> pairs;
+        /// <summary>
+        /// The active particles; rows past them hold nothing written this step.
+        /// </summary>
+        public int count;
 
         public void Execute()
         {
-            // 128 is MAX_NEIGHBOURS + 1, the row width of the table.
-            var count = table.Length / 128;
             pairs.Clear();
             
-            for (ushort i = 0; i < count; i++)
+            for (var i = 0; i < count; i++)
             {
+                // 128 is MAX_NEIGHBOURS + 1, the row width of the table.
                 var iIndex = i * 128;
                 var iCount = table[iIndex];
                 for (var j = 1; j <= iCount; j++)
@@ -293,7 +297,7 @@ namespace SPH
                     var jPos = table[iIndex + j];
                     // Keeping only i < j stores each unordered pair once; a pair is lost when only
                     // one side listed the other after its row hit MAX_NEIGHBOURS.
-                    if (i < jPos) pairs.Add(new Pair(i, jPos));
+                    if (i < jPos) pairs.Add(new Pair((ushort) i, jPos));
                 }
             }
         }
