@@ -138,6 +138,9 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
+        // The stand-in keeps 32-bit pixels only.
+        public TextureFormat format => TextureFormat.RGBA32;
+
         internal override Color32[] Pixels(int element) => pixels;
     }
 

@@ -81,8 +81,9 @@ namespace XDrawGizmos
         }
 
         /// <summary>
-        /// Every icon goes into one array slice sized by the first texture. Graphics.CopyTexture
-        /// needs matching sizes and compatible formats, so all icons should match textures[0].
+        /// Every icon goes into one array slice with the size and format of the first texture.
+        /// Graphics.CopyTexture needs matching sizes and compatible formats, so all icons should
+        /// match textures[0].
         /// Returns null if there are no icons or the first entry is null.
         /// </summary>
         static Texture2DArray CreateTextureArray(Texture2D[] textures)
@@ -98,7 +99,7 @@ namespace XDrawGizmos
                 _ = textures[i].height;
             }
 
-            var textureArray = new Texture2DArray(width, height, textures.Length, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
+            var textureArray = new Texture2DArray(width, height, textures.Length, textures[0].format, false) { wrapMode = TextureWrapMode.Clamp };
 
             for (var i = 0; i < textures.Length; i++)
             {
