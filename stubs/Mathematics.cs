@@ -232,6 +232,7 @@ namespace Unity.Mathematics
 
         public static float abs(float x) => Math.Abs(x);
         public static float min(float a, float b) => a < b ? a : b;
+        public static int min(int a, int b) => a < b ? a : b;
         public static float max(float a, float b) => a > b ? a : b;
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
         public static float sign(float x) => (x > 0 ? 1f : 0f) - (x < 0 ? 1f : 0f);

@@ -27,6 +27,11 @@ namespace BallPivotingAlgorithm
         public Edge edgeS;
         public Edge edgeT;
 
+        /// <summary>
+        /// Only the points a ushort index can name are searched.
+        /// </summary>
+        private int IndexedCount => math.min(points.Length, ushort.MaxValue + 1);
+
         public void Execute()
         {
             // Results accumulate in the lists; the caller should clear them between runs.
@@ -175,8 +180,7 @@ namespace BallPivotingAlgorithm
             // Compares squared distances to avoid square roots.
             maxDistance *= maxDistance;
             var pointI = points[i];
-            // Only the points a ushort index can name are searched.
-            for (var j = 0; j < math.min(points.Length, ushort.MaxValue + 1); j++)
+            for (var j = 0; j < IndexedCount; j++)
             {
                 if (math.lengthsq(pointI - points[j]) < maxDistance && j != i)
                 {
@@ -189,7 +193,7 @@ namespace BallPivotingAlgorithm
         {
             neighbours.Clear();
             maxDistance *= maxDistance;
-            for (var j = 0; j < math.min(points.Length, ushort.MaxValue + 1); j++)
+            for (var j = 0; j < IndexedCount; j++)
             {
                 if (math.lengthsq(center - points[j]) < maxDistance && !e.Contains(j))
                 {
@@ -203,7 +207,7 @@ namespace BallPivotingAlgorithm
             // Needs at least one point; an empty slice fails here.
             var max = points[0].y;
             var index = 0;
-            for (var i = 1; i < math.min(points.Length, ushort.MaxValue + 1); i++)
+            for (var i = 1; i < IndexedCount; i++)
             {
                 var pos = points[i];
                 if (pos.y > max)
