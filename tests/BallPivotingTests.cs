@@ -70,7 +70,7 @@ public class BallPivotingTests : SceneTests
         var vertices = Data<XVertex>(Call("XDraw/Triangle", 2));
         Assert.InRange(vertices.Length / 3, 2, 31);
         var pivot = Data<XPoint>(Call("XDraw/Point")).Single();
-        Assert.Equal(vertices.Last().start, pivot.center);
+        Assert.Equal(vertices.Last().position, pivot.center);
 
         demo.triCount = 300;
         EngineDriver.Frame();

@@ -130,7 +130,7 @@ public unsafe class XDrawTests : SceneTests
         calls = EngineDriver.DrawCalls.ToArray();
         Assert.Equal(new[] { (2, vertices) }, calls.Select(c => (c.pass, c.vertexCount)));
         var tip = Data<XVertex>(calls[0], "_Points").Skip(vertices - 3).ToArray();
-        Assert.Equal(Vector3.up, tip[2].start);
+        Assert.Equal(Vector3.up, tip[2].position);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
+using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 
 namespace XDrawGizmos {
@@ -25,7 +26,7 @@ namespace XDrawGizmos {
 		/// If the buffer already has a large enough size, nothing is done.
 		/// Otherwise the buffer is resized to fit this new size.
 		///
-		/// This method must be called <b>before</b> NativeArray.SetData is called.
+		/// This method must be called <b>before</b> ComputeBuffer.SetData is called.
 		/// If it is called between SetData and the call to Draw then the buffer will have been erased and the
 		/// rendering will only show up the first frame.
 		/// </summary>
@@ -103,8 +104,8 @@ namespace XDrawGizmos {
 		/// After all primitives have been added, call <see cref="Render"/> to draw all of them.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public void Append (in T icon) {
-			primitives.Append(in icon);
+		public void Append (in T primitive) {
+			primitives.Append(in primitive);
 		}
 
 		/// <summary>Number of primitives that this renderer is supposed to render</summary>
@@ -168,23 +169,23 @@ namespace XDrawGizmos {
 			positionBuffer.EnsureExtraSpace(positionCount);
 			// EnsureExtraSpace may reallocate, so firstFree is only read after it returns. Reading
 			// it earlier would write into the old array.
-			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(positionBuffer.firstFree, positions, sizeof(TVertex)*positionCount);
+			UnsafeUtility.MemCpy(positionBuffer.firstFree, positions, sizeof(TVertex)*positionCount);
 			positionBuffer.Size += positionCount;
 
 			indexBuffer.EnsureExtraSpace(lineCount);
-			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(indexBuffer.firstFree, indices, sizeof(TIndex)*lineCount);
+			UnsafeUtility.MemCpy(indexBuffer.firstFree, indices, sizeof(TIndex)*lineCount);
 			// The pairs are offset as 32-bit words: a Line16 packs both 16-bit indices in one word,
 			// a Line32 holds one index per word.
 			var words = (uint*)indexBuffer.firstFree;
-			var step = bytesPerIndex == 2 ? offset + (offset << 16) : offset;
-			for (int i = 0; i < sizeof(TIndex)*lineCount/4; i++) words[i] += step;
+			var wordOffset = bytesPerIndex == 2 ? offset + (offset << 16) : offset;
+			for (int i = 0; i < sizeof(TIndex)*lineCount/4; i++) words[i] += wordOffset;
 			indexBuffer.Size += lineCount;
 
 			extraBuffer.EnsureExtraSpace(lineCount);
 			LineExtra extra = new LineExtra(color, thickness, matrixIndex);
 			// The same LineExtra is repeated once per line, so extraBuffer stays exactly as long
 			// as indexBuffer. Size and the shader both rely on that.
-			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpyReplicate(extraBuffer.firstFree, &extra, Marshal.SizeOf<LineExtra>(), lineCount);
+			UnsafeUtility.MemCpyReplicate(extraBuffer.firstFree, &extra, Marshal.SizeOf<LineExtra>(), lineCount);
 			extraBuffer.Size += lineCount;
 		}
 
@@ -277,12 +278,12 @@ namespace XDrawGizmos {
 		public unsafe void AppendMany (TVertex* positions, int positionCount, Color32 color, float radius, int matrixIndex) {
 			// Allocate space for the new positions
 			positionBuffer.EnsureExtraSpace(positionCount);
-			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(positionBuffer.firstFree, positions, sizeof(TVertex)*positionCount);
+			UnsafeUtility.MemCpy(positionBuffer.firstFree, positions, sizeof(TVertex)*positionCount);
 			positionBuffer.Size += positionCount;
 
 			extraBuffer.EnsureExtraSpace(positionCount);
 			PointExtra extra = new PointExtra(color, radius, matrixIndex);
-			Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpyReplicate(extraBuffer.firstFree, &extra, Marshal.SizeOf<PointExtra>(), positionCount);
+			UnsafeUtility.MemCpyReplicate(extraBuffer.firstFree, &extra, Marshal.SizeOf<PointExtra>(), positionCount);
 			extraBuffer.Size += positionCount;
 		}
 

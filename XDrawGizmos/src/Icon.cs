@@ -9,14 +9,14 @@ namespace XDrawGizmos {
 		public readonly uint sizeAndMatrixIndex;
 		public readonly int iconIndex;
 
-		public Icon (in Vector3 center, Color32 color, float radius, int index, int matrixIndex) {
+		public Icon (in Vector3 center, Color32 color, float size, int iconIndex, int matrixIndex) {
 			this.center = center;
 			this.color = color;
 			// The size is stored as fixed point with 4 fractional bits in the high 16 bits. For
-			// example, a radius of 2.5 becomes 40. The matrix index sits in the low 16 bits and is
+			// example, a size of 2.5 becomes 40. The matrix index sits in the low 16 bits and is
 			// added, not masked, so it must be below 65536.
-			this.sizeAndMatrixIndex = ((uint)(ushort)(radius*16) << 16) + (uint)matrixIndex;
-			this.iconIndex = index;
+			this.sizeAndMatrixIndex = ((uint)(ushort)(size*16) << 16) + (uint)matrixIndex;
+			this.iconIndex = iconIndex;
 		}
 	}
 

@@ -7,12 +7,12 @@ namespace XDrawGizmos {
 	/// For rendering triangles see: <see cref="TriangleRenderer"/>
 	/// </summary>
 	internal readonly struct Vertex {
-		public readonly Vector3 start;
+		public readonly Vector3 position;
 		public readonly Color32 color;
 		public readonly int matrixIndex;
 
-		public Vertex (in Vector3 start, Color32 color, int matrixIndex) {
-			this.start = start;
+		public Vertex (in Vector3 position, Color32 color, int matrixIndex) {
+			this.position = position;
 			this.color = color;
 			this.matrixIndex = matrixIndex;
 		}

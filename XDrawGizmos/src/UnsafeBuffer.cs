@@ -110,7 +110,7 @@ namespace XDrawGizmos {
 			items = newItems;
 			// The pointer to element 0 is only meaningful because newItems has a length of at
 			// least 1 here. The array is not pinned, so the pointer relies on it not moving.
-			first = (T*)Unity.Collections.LowLevel.Unsafe.UnsafeUtility.AddressOf(ref newItems[0]);
+			first = (T*)UnsafeUtility.AddressOf(ref newItems[0]);
 			// Recomputing firstFree from the saved count keeps Size the same across the move to
 			// the new array.
 			firstFree = this.first + size;

@@ -213,9 +213,9 @@ namespace XDrawGizmos
             // Skips all GPU work, including the matrix upload, when no renderer collected anything
             // this frame.
             var isEmpty = true;
-            foreach (var renderers in renderers)
+            foreach (var renderer in renderers)
             {
-                isEmpty &= renderers.Size == 0;
+                isEmpty &= renderer.Size == 0;
             }
 
             if (isEmpty) { return; }
@@ -243,13 +243,13 @@ namespace XDrawGizmos
         public static Vector3 GetArbitraryPerpendicular(in Vector3 v)
         {
             var normal = new Vector3(v.z, 0, -v.x);
-            var magn = normal.magnitude;
-            if (!(magn > 1.1754944e-38f))
+            var magnitude = normal.magnitude;
+            if (!(magnitude > 1.1754944e-38f))
             {
                 return new Vector3(1, 0, 0);
             }
 
-            return normal / magn;
+            return normal / magnitude;
         }
 
         public static void Mesh(Mesh mesh, bool drawVertices = false)
@@ -268,8 +268,7 @@ namespace XDrawGizmos
                 {
                     for (var j = 0; j < vertices.Count; j++)
                     {
-                        var pos = vertices[j];
-                        Point(in pos);
+                        Point(vertices[j]);
                     }
                 }
             }
@@ -321,8 +320,7 @@ namespace XDrawGizmos
                 case MeshTopology.Points:
                     for (var i = 0; i < indices.Count; i++)
                     {
-                        var vertex = vertices[indices[i]];
-                        Point(in vertex);
+                        Point(vertices[indices[i]]);
                     }
                     return;
             }
@@ -346,8 +344,8 @@ namespace XDrawGizmos
             var headLength = magnitude * relativeHeadLength;
             // The shaft stops where the head begins. With the default 0.2 ratios and a length of
             // 10, the shaft is 8 long and the head is 2 long with radius 0.4.
-            var steelEnd = end - unitDirection * headLength;
-            Line(in start, in steelEnd, color);
+            var shaftEnd = end - unitDirection * headLength;
+            Line(in start, in shaftEnd, color);
             ArrowHead(in end, in unitDirection, headLength, headLength * relativeHeadRadius, color);
         }
 
@@ -425,8 +423,7 @@ namespace XDrawGizmos
 
             if (closed)
             {
-                var start = points[0];
-                Line(in vertex, in start, color);
+                Line(in vertex, points[0], color);
             }
         }
 
@@ -543,20 +540,15 @@ namespace XDrawGizmos
 
         public static void Cone(in Vector3 center, in Vector3 top, float radius, Color32 color)
         {
-            var aim = top - center;
-            var normal = aim.normalized;
+            var normal = (top - center).normalized;
             var offset = GetArbitraryPerpendicular(in normal) * radius;
             var side = Vector3.Cross(normal, offset);
             Circle(in center, normal, radius, color);
 
-            aim = center + offset;
-            Line(in aim, top, color);
-            aim = center - offset;
-            Line(in aim, top, color);
-            aim = center + side;
-            Line(in aim, top, color);
-            aim = center - side;
-            Line(in aim, top, color);
+            Line(center + offset, top, color);
+            Line(center - offset, top, color);
+            Line(center + side, top, color);
+            Line(center - side, top, color);
         }
 
         public static void Circle(in Vector3 center, in Vector3 normal, float radius)
@@ -566,12 +558,12 @@ namespace XDrawGizmos
 
         public static void Circle(in Vector3 center, in Vector3 normal, float radius, Color32 color)
         {
-            const int directions = 32;
+            const int segments = 32;
             // 32 segments of 11.25 degrees each. Each step rotates the previous offset, so
             // rounding error builds up slightly over the loop.
-            var rotation = Quaternion.AngleAxis(360f / directions, normal.normalized);
+            var rotation = Quaternion.AngleAxis(360f / segments, normal.normalized);
             var from = radius * GetArbitraryPerpendicular(in normal);
-            for (var i = 0; i < directions; i++)
+            for (var i = 0; i < segments; i++)
             {
                 var to = rotation * from;
                 var a = center + from;
@@ -592,13 +584,13 @@ namespace XDrawGizmos
             // takes 8. An angle of 0 draws nothing.
             var arcSteps = Mathf.CeilToInt(16f * Mathf.Abs(angle) / Mathf.PI);
 
-            var previousDirection = from.normalized * radius;
-            var previous = previousDirection;
+            var startOffset = from.normalized * radius;
+            var previous = startOffset;
             for (var i = 1; i <= arcSteps; i++)
             {
                 // Each step rotates the fixed starting offset by the running total angle rather
                 // than chaining steps, so error does not build up.
-                var direction = Quaternion.AngleAxis(angle * i / arcSteps * Mathf.Rad2Deg, normal) * previousDirection;
+                var direction = Quaternion.AngleAxis(angle * i / arcSteps * Mathf.Rad2Deg, normal) * startOffset;
                 var a = center + previous;
                 var b = center + direction;
                 Line(in a, in b, color);
@@ -653,58 +645,58 @@ namespace XDrawGizmos
         {
             // Each component is clamped to at most 1, so a zero in one axis selects a flat grid in
             // the other two. Any other mix, including all positive, draws the full 3D lattice.
-            var apt = new Vector3Int(Mathf.Min(1, subdivisions.x), Mathf.Min(1, subdivisions.y), Mathf.Min(1, subdivisions.z));
-            var between = corner + size;
-            if (apt.Equals(new Vector3Int(0, 1, 1)))
+            var activeAxes = new Vector3Int(Mathf.Min(1, subdivisions.x), Mathf.Min(1, subdivisions.y), Mathf.Min(1, subdivisions.z));
+            var farCorner = corner + size;
+            if (activeAxes.Equals(new Vector3Int(0, 1, 1)))
             {
                 for (var i = 0; i <= subdivisions.z; i++)
                 {
                     // Divides by the subdivision count, so counts must be positive on the axes
                     // that are drawn.
-                    var z = corner.z + (between.z - corner.z) / subdivisions.z * i;
+                    var z = corner.z + (farCorner.z - corner.z) / subdivisions.z * i;
                     var a = new Vector3(corner.x, corner.y, z);
-                    var b = new Vector3(corner.x, between.y, z);
+                    var b = new Vector3(corner.x, farCorner.y, z);
                     Line(in a, in b, color);
                 }
                 for (var j = 0; j <= subdivisions.y; j++)
                 {
-                    var y = corner.y + (between.y - corner.y) / subdivisions.y * j;
+                    var y = corner.y + (farCorner.y - corner.y) / subdivisions.y * j;
                     var a = new Vector3(corner.x, y, corner.z);
-                    var b = new Vector3(corner.x, y, between.z);
+                    var b = new Vector3(corner.x, y, farCorner.z);
                     Line(in a, in b, color);
                 }
             }
-            else if (apt.Equals(new Vector3Int(1, 0, 1)))
+            else if (activeAxes.Equals(new Vector3Int(1, 0, 1)))
             {
                 for (var i = 0; i <= subdivisions.x; i++)
                 {
-                    var x = corner.x + (between.x - corner.x) / subdivisions.x * i;
+                    var x = corner.x + (farCorner.x - corner.x) / subdivisions.x * i;
                     var a = new Vector3(x, corner.y, corner.z);
-                    var b = new Vector3(x, corner.y, between.z);
+                    var b = new Vector3(x, corner.y, farCorner.z);
                     Line(in a, in b, color);
                 }
                 for (var j = 0; j <= subdivisions.z; j++)
                 {
-                    var z = corner.z + (between.z - corner.z) / subdivisions.z * j;
+                    var z = corner.z + (farCorner.z - corner.z) / subdivisions.z * j;
                     var a = new Vector3(corner.x, corner.y, z);
-                    var b = new Vector3(between.x, corner.y, z);
+                    var b = new Vector3(farCorner.x, corner.y, z);
                     Line(in a, in b, color);
                 }
             }
-            else if (apt.Equals(new Vector3Int(1, 1, 0)))
+            else if (activeAxes.Equals(new Vector3Int(1, 1, 0)))
             {
                 for (var i = 0; i <= subdivisions.x; i++)
                 {
-                    var x = corner.x + (between.x - corner.x) / subdivisions.x * i;
+                    var x = corner.x + (farCorner.x - corner.x) / subdivisions.x * i;
                     var a = new Vector3(x, corner.y, corner.z);
-                    var b = new Vector3(x, between.y, corner.z);
+                    var b = new Vector3(x, farCorner.y, corner.z);
                     Line(in a, in b, color);
                 }
                 for (var j = 0; j <= subdivisions.y; j++)
                 {
-                    var y = corner.y + (between.y - corner.y) / subdivisions.y * j;
+                    var y = corner.y + (farCorner.y - corner.y) / subdivisions.y * j;
                     var a = new Vector3(corner.x, y, corner.z);
-                    var b = new Vector3(between.x, y, corner.z);
+                    var b = new Vector3(farCorner.x, y, corner.z);
                     Line(in a, in b, color);
                 }
             }
@@ -712,37 +704,37 @@ namespace XDrawGizmos
             {
                 for (var i = 0; i <= subdivisions.x; i++)
                 {
-                    var x = corner.x + (between.x - corner.x) / subdivisions.x * i;
+                    var x = corner.x + (farCorner.x - corner.x) / subdivisions.x * i;
                     for (var j = 0; j <= subdivisions.z; j++)
                     {
-                        var z = corner.z + (between.z - corner.z) / subdivisions.z * j;
+                        var z = corner.z + (farCorner.z - corner.z) / subdivisions.z * j;
                         var a = new Vector3(x, corner.y, z);
-                        var b = new Vector3(x, between.y, z);
+                        var b = new Vector3(x, farCorner.y, z);
                         Line(in a, in b, color);
                     }
                 }
                 for (var j = 0; j <= subdivisions.y; j++)
                 {
-                    var y = corner.y + (between.y - corner.y) / subdivisions.y * j;
+                    var y = corner.y + (farCorner.y - corner.y) / subdivisions.y * j;
                     for (var k = 0; k <= subdivisions.z; k++)
                     {
-                        var z = corner.z + (between.z - corner.z) / subdivisions.z * k;
+                        var z = corner.z + (farCorner.z - corner.z) / subdivisions.z * k;
                         var a = new Vector3(corner.x, y, z);
-                        var b = new Vector3(between.x, y, z);
+                        var b = new Vector3(farCorner.x, y, z);
                         Line(in a, in b, color);
                     }
                 }
                 // Lines along Z at every x and y grid crossing, completing the lattice. With a
                 // 1x1x1 grid this gives the 12 box edges, though the x and y passes above draw
                 // some of them twice.
-                for (var x = 0; x <= subdivisions.x; x++)
+                for (var i = 0; i <= subdivisions.x; i++)
                 {
-                    var start = corner.x + (between.x - corner.x) / subdivisions.x * x;
-                    for (var y = 0; y <= subdivisions.y; y++)
+                    var x = corner.x + (farCorner.x - corner.x) / subdivisions.x * i;
+                    for (var j = 0; j <= subdivisions.y; j++)
                     {
-                        var end = corner.y + (between.y - corner.y) / subdivisions.y * y;
-                        var a = new Vector3(start, end, corner.z);
-                        var b = new Vector3(start, end, between.z);
+                        var y = corner.y + (farCorner.y - corner.y) / subdivisions.y * j;
+                        var a = new Vector3(x, y, corner.z);
+                        var b = new Vector3(x, y, farCorner.z);
                         Line(in a, in b, color);
                     }
                 }
@@ -768,8 +760,7 @@ namespace XDrawGizmos
         {
             // A negative radius marks a point sized in screen pixels; a positive one, as in
             // Point3D, is sized in world units.
-            var a = new Point(in center, color, -radius, Instance.matrices.Size - 1);
-            Instance.points.Append(in a);
+            Instance.points.Append(new Point(in center, color, -radius, Instance.matrices.Size - 1));
         }
 
         public static void Point3D(in Vector3 center)
@@ -789,8 +780,7 @@ namespace XDrawGizmos
 
         public static void Point3D(in Vector3 center, float radius, Color32 color)
         {
-            var a = new Point(in center, color, radius, Instance.matrices.Size - 1);
-            Instance.points.Append(in a);
+            Instance.points.Append(new Point(in center, color, radius, Instance.matrices.Size - 1));
         }
 
         public static void Icon(in Vector3 center, int iconIndex, float sizeInPixels)
@@ -802,8 +792,7 @@ namespace XDrawGizmos
         {
             // Screen-space icons are stored as -1 - index, so icon 0 becomes -1, never overlapping
             // the non-negative indices used by Icon3D.
-            var a = new Icon(in center, color, sizeInPixels, -1 - iconIndex, Instance.matrices.Size - 1);
-            Instance.icons.Append(in a);
+            Instance.icons.Append(new Icon(in center, color, sizeInPixels, -1 - iconIndex, Instance.matrices.Size - 1));
         }
 
         public static void Icon3D(in Vector3 center, int iconIndex, float sizeInWorldUnits)
@@ -814,8 +803,7 @@ namespace XDrawGizmos
 
         public static void Icon3D(in Vector3 center, float sizeInWorldUnits, int iconIndex, Color32 color)
         {
-            var a = new Icon(in center, color, sizeInWorldUnits, iconIndex, Instance.matrices.Size - 1);
-            Instance.icons.Append(in a);
+            Instance.icons.Append(new Icon(in center, color, sizeInWorldUnits, iconIndex, Instance.matrices.Size - 1));
         }
 
         public static void Line(in Vector3 start, in Vector3 end)
@@ -825,8 +813,7 @@ namespace XDrawGizmos
 
         public static void Line(in Vector3 start, in Vector3 end, Color32 color)
         {
-            var a = new Line(in start, in end, color, Thickness, Instance.matrices.Size - 1);
-            Instance.lines.Append(in a);
+            Instance.lines.Append(new Line(in start, in end, color, Thickness, Instance.matrices.Size - 1));
         }
 
         public static void SolidTriangle(in Vector3 a, in Vector3 b, in Vector3 c)
@@ -837,13 +824,10 @@ namespace XDrawGizmos
         public static void SolidTriangle(in Vector3 a, in Vector3 b, in Vector3 c, Color32 color)
         {
             int matrixIndex = Instance.matrices.Size - 1;
-            var aa = new Vertex(a, color, matrixIndex);
-            var bb = new Vertex(b, color, matrixIndex);
-            var cc = new Vertex(c, color, matrixIndex);
             // Three vertices are appended per triangle, so the renderer's size counts vertices.
-            Instance.triangles.Append(aa);
-            Instance.triangles.Append(bb);
-            Instance.triangles.Append(cc);
+            Instance.triangles.Append(new Vertex(a, color, matrixIndex));
+            Instance.triangles.Append(new Vertex(b, color, matrixIndex));
+            Instance.triangles.Append(new Vertex(c, color, matrixIndex));
         }
 
         public static void SolidCircle(in Vector3 center, in Vector3 normal, float radius)
@@ -854,10 +838,10 @@ namespace XDrawGizmos
         public static void SolidCircle(in Vector3 center, in Vector3 normal, float radius, Color32 color)
         {
             var from = GetArbitraryPerpendicular(in normal);
-            const int directions = 32;
-            var rotation = Quaternion.AngleAxis(360f / directions, normal.normalized);
+            const int segments = 32;
+            var rotation = Quaternion.AngleAxis(360f / segments, normal.normalized);
             var previous = radius * from;
-            for (var i = 0; i < directions; i++)
+            for (var i = 0; i < segments; i++)
             {
                 var current = rotation * previous;
                 // A fan from the centre, giving 32 triangles per circle.
@@ -875,11 +859,11 @@ namespace XDrawGizmos
         {
             var arcSteps = Mathf.CeilToInt(16f * Mathf.Abs(angle) / Mathf.PI);
 
-            var previousDirection = from.normalized * radius;
-            var previous = previousDirection;
+            var startOffset = from.normalized * radius;
+            var previous = startOffset;
             for (var i = 1; i <= arcSteps; i++)
             {
-                var direction = Quaternion.AngleAxis(angle * i / arcSteps * Mathf.Rad2Deg, normal) * previousDirection;
+                var direction = Quaternion.AngleAxis(angle * i / arcSteps * Mathf.Rad2Deg, normal) * startOffset;
                 SolidTriangle(center, center + previous, center + direction, color);
                 previous = direction;
             }
