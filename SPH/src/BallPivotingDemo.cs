@@ -34,9 +34,7 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 			var rz = Random.value;
 
 			var random = new float3(rx, ry, rz) * bounds.size;
-			var point = bounds.min + (Vector3)random;
-
-			return point;
+			return bounds.min + (Vector3)random;
 		}
 		
 		points = new NativeArray<float3>(count, Allocator.Persistent, NativeArrayOptions.ClearMemory);
@@ -93,9 +91,7 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 		job.Execute();
 
 		for (var i = 0; i < tris.Length; i++) {
-			var t = tris[i];
-			
-			RenderTriangle(t, true);
+			RenderTriangle(tris[i], true);
 		}
 
 		XDraw.Color = Color.yellow;
@@ -111,8 +107,8 @@ public unsafe class BallPivotingDemo : MonoBehaviour {
 		
 		// targetVertex, baseEdge, edgeS and edgeT are read back from the job after Execute; they
 		// index into points and show where the last pivot stopped.
-		var fp = points[job.targetVertex];
-		XDraw.Point3D(fp, pointRadius * 2, Color.red);
+		var targetPoint = points[job.targetVertex];
+		XDraw.Point3D(targetPoint, pointRadius * 2, Color.red);
 
 		var be1 = points[job.baseEdge.i];
 		var be2 = points[job.baseEdge.j];

@@ -156,42 +156,42 @@ public unsafe class FluidDemo : MonoBehaviour {
         
         y += 25;
 
-        const int width1 = 150;
+        const int narrowWidth = 150;
         
-        showContainer = GUI.Toggle(new Rect(x, y, width1, height), showContainer, "Render Container");
+        showContainer = GUI.Toggle(new Rect(x, y, narrowWidth, height), showContainer, "Render Container");
         y += 20;
-        showGrid = GUI.Toggle(new Rect(x, y, width1, height), showGrid, "Render Grid");
+        showGrid = GUI.Toggle(new Rect(x, y, narrowWidth, height), showGrid, "Render Grid");
 
         y += 20;
 
         // A single toggle picks the shape: checked casts 1 and unchecked casts 0, so this relies
         // on Sphere having value 1.
         settings.shape = (SPH.Settings.ContainerShape)(
-            GUI.Toggle(new Rect(x, y, width1, height), settings.shape == SPH.Settings.ContainerShape.Sphere, "Sphere/Box") 
+            GUI.Toggle(new Rect(x, y, narrowWidth, height), settings.shape == SPH.Settings.ContainerShape.Sphere, "Sphere/Box") 
                 ? 1 : 0);
         y += 20;
 
-        GUI.Label(new Rect(x, y, width1, height), new GUIContent($"Sphere Radius: {settings.sphereRadius:F2}"));
+        GUI.Label(new Rect(x, y, narrowWidth, height), new GUIContent($"Sphere Radius: {settings.sphereRadius:F2}"));
         y += 20;
-        settings.sphereRadius = GUI.HorizontalSlider(new Rect(x, y, width1, height), settings.sphereRadius, .5f, 10);
+        settings.sphereRadius = GUI.HorizontalSlider(new Rect(x, y, narrowWidth, height), settings.sphereRadius, .5f, 10);
         
         y += 20;
         
-        GUI.Label(new Rect(x, y, width1, height), new GUIContent($"Box Width: {settings.box.size.x:F2}"));
+        GUI.Label(new Rect(x, y, narrowWidth, height), new GUIContent($"Box Width: {settings.box.size.x:F2}"));
         y += 20;
-        var boxX = GUI.HorizontalSlider(new Rect(x, y, width1, height), settings.box.size.x, .5f, 10);
+        var boxX = GUI.HorizontalSlider(new Rect(x, y, narrowWidth, height), settings.box.size.x, .5f, 10);
         
         y += 15;
         
-        GUI.Label(new Rect(x, y, width1, height), new GUIContent($"Box Height: {settings.box.size.y:F2}"));
+        GUI.Label(new Rect(x, y, narrowWidth, height), new GUIContent($"Box Height: {settings.box.size.y:F2}"));
         y += 20;
-        var boxY = GUI.HorizontalSlider(new Rect(x, y, width1, height), settings.box.size.y, .5f, 10);
+        var boxY = GUI.HorizontalSlider(new Rect(x, y, narrowWidth, height), settings.box.size.y, .5f, 10);
         
         y += 15;
         
-        GUI.Label(new Rect(x, y, width1, height), new GUIContent($"Box Depth: {settings.box.size.z:F2}"));
+        GUI.Label(new Rect(x, y, narrowWidth, height), new GUIContent($"Box Depth: {settings.box.size.z:F2}"));
         y += 20;
-        var boxZ = GUI.HorizontalSlider(new Rect(x, y, width1, height), settings.box.size.z, .5f, 10);
+        var boxZ = GUI.HorizontalSlider(new Rect(x, y, narrowWidth, height), settings.box.size.z, .5f, 10);
 
         // The box is always rebuilt centred on the origin, so only its size is editable here.
         settings.box = new Bounds(Vector3.zero, new Vector3(boxX, boxY, boxZ));
@@ -325,18 +325,18 @@ public unsafe class FluidDemo : MonoBehaviour {
             var tris = new NativeList<BallPivotingAlgorithm.Triangle>(Allocator.TempJob);
             var neighbours = new NativeList<ushort>(Allocator.TempJob);
 
-            var edgeCount = fluid.surfaceParticleCount;
+            var surfaceCount = fluid.surfaceParticleCount;
             var positions = fluid.surfacePositions;
             var normals = fluid.surfaceNormals;
 
             // Surface positions are read as Vector3, a different layout from the main particle
             // positions.
-            XDraw.Points3D((Vector3*)positions.GetUnsafePtr(), edgeCount, pointSize, particle);
+            XDraw.Points3D((Vector3*)positions.GetUnsafePtr(), surfaceCount, pointSize, particle);
 			
             new BallPivotingAlgorithm.BPAJob {
                 // Only the first surfaceParticleCount entries are valid, so the job receives a
                 // slice rather than the whole array.
-                points = positions.Slice(0, edgeCount),
+                points = positions.Slice(0, surfaceCount),
 			
                 edgeFront = edgeFront,
                 innerEdges = innerEdges,
@@ -348,10 +348,10 @@ public unsafe class FluidDemo : MonoBehaviour {
             }.Run();
 
             for (var i = 0; i < tris.Length; i++) {
-                var t = tris[i];
-                var p1 = positions[t.i];
-                var p2 = positions[t.j];
-                var p3 = positions[t.k];
+                var triangle = tris[i];
+                var p1 = positions[triangle.i];
+                var p2 = positions[triangle.j];
+                var p3 = positions[triangle.k];
 
                 XDraw.Triangle(p1, p2, p3);
             }
@@ -497,5 +497,5 @@ public unsafe class FluidDemo : MonoBehaviour {
         XDraw.Pop();
     }
 
-    private System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
+    private Stopwatch timer = new Stopwatch();
 }

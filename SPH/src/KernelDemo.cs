@@ -57,7 +57,7 @@ public class KernelDemo : MonoBehaviour {
 			// height standing in for the kernel output.
 			var rv4 = float4(insideCircle.x, insideCircle.y, 0, 0);
 
-			float v, term;
+			float v, laplacian;
 			float4 gradient;
 
 			switch (kernelType) {
@@ -66,21 +66,21 @@ public class KernelDemo : MonoBehaviour {
 					
 					v = poly6.Value(rsq) * poly6.valueConst;
 					gradient = poly6.Gradient(rsq) * rv4 * poly6.gradientConst;
-					term = poly6.Laplacian(rsq) * poly6.laplacianConst;
+					laplacian = poly6.Laplacian(rsq) * poly6.laplacianConst;
 					break;
 				case KernelType.Spiky:
 					var spiky = new SpikyKernel(h);
 					
 					v = spiky.Value(r) * spiky.valueConst;
 					gradient = spiky.Gradient(r) * rv4 * spiky.gradientConst;
-					term = spiky.Laplacian(r) * spiky.laplacianConst;
+					laplacian = spiky.Laplacian(r) * spiky.laplacianConst;
 					break;
 				case KernelType.Viscosity:
 					var viscosity = new ViscosityKernel(h);
 					
 					v = viscosity.Value(r) * viscosity.valueConst;
 					gradient = viscosity.Gradient(r) * rv4 * viscosity.gradientConst;
-					term = viscosity.Laplacian(r) * viscosity.laplacianConst;
+					laplacian = viscosity.Laplacian(r) * viscosity.laplacianConst;
 					break;
 				default:
 					throw new ArgumentOutOfRangeException();
@@ -96,7 +96,7 @@ public class KernelDemo : MonoBehaviour {
 			vec = new Vector3(insideCircle.x, g * gRange, insideCircle.y);
 			XDraw.Point3D(vec, gradientColor);
 
-			vec = new Vector3(insideCircle.x, term * lRange, insideCircle.y);
+			vec = new Vector3(insideCircle.x, laplacian * lRange, insideCircle.y);
 			XDraw.Point3D(vec, laplacianColor);
 		}
 		

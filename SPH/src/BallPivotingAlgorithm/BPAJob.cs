@@ -65,8 +65,7 @@ namespace BallPivotingAlgorithm
                 {
                     baseEdge = edge;
                     targetVertex = candidate;
-                    var triangle = new Triangle(edge, candidate);
-                    triangles.Add(triangle);
+                    triangles.Add(new Triangle(edge, candidate));
                     
                     var edgeS = new Edge(edge.i, (ushort) candidate);
                     this.edgeS = edgeS;

@@ -20,9 +20,9 @@ namespace BallPivotingAlgorithm
 
         public float3 GetNormal(NativeSlice<float3> points)
         {
-            var a = points[i].xyz;
-            var b = points[j].xyz;
-            var c = points[k].xyz;
+            var a = points[i];
+            var b = points[j];
+            var c = points[k];
 
             // The normal's direction follows the i→j→k winding.
             return math.normalize(math.cross(b - a, c - b));
@@ -120,9 +120,9 @@ namespace BallPivotingAlgorithm
             float invAbc = 1.0f / (alpha + beta + gamma);
 
             float3 center = alpha * invAbc * a + beta * invAbc * b + gamma * invAbc * c;
-            float distAC = math.length(a - center);
+            float circumradius = math.length(a - center);
             // A ball smaller than the circumradius cannot touch all three corners.
-            if (radius < distAC)
+            if (radius < circumradius)
             {
                 center2 = center1 = default;
                 return false;
@@ -130,7 +130,7 @@ namespace BallPivotingAlgorithm
 
             // This offsets along the unit normal by sqrt(r²−d²); center1 lies on the normal side.
             // When radius equals the circumradius, both centres coincide.
-            var height = GetNormal(points) * math.sqrt(radius * radius - distAC * distAC);
+            var height = GetNormal(points) * math.sqrt(radius * radius - circumradius * circumradius);
             center1 = center + height;
             center2 = center - height;
             return true;

@@ -121,9 +121,9 @@ namespace SPH
             }
         }
 
-        public unsafe void Update(float elapsedTime, float t)
+        public unsafe void Update(float elapsedTime, float timeScale)
         {
-            var deltaTime = elapsedTime * t;
+            var deltaTime = elapsedTime * timeScale;
             // A zero step would change nothing, so the whole job chain is skipped.
             if(deltaTime == 0) return;
             // With accuracy below 1 the cells are smaller than h, yet only the 27 surrounding
@@ -289,15 +289,14 @@ namespace SPH
             
             for (var i = 0; i < count; i++)
             {
-                // 128 is MAX_NEIGHBOURS + 1, the row width of the table.
-                var iIndex = i * 128;
+                var iIndex = i * (Fluid.MAX_NEIGHBOURS + 1);
                 var iCount = table[iIndex];
                 for (var j = 1; j <= iCount; j++)
                 {
-                    var jPos = table[iIndex + j];
+                    var neighbour = table[iIndex + j];
                     // Keeping only i < j stores each unordered pair once; a pair is lost when only
                     // one side listed the other after its row hit MAX_NEIGHBOURS.
-                    if (i < jPos) pairs.Add(new Pair((ushort) i, jPos));
+                    if (i < neighbour) pairs.Add(new Pair((ushort) i, neighbour));
                 }
             }
         }
