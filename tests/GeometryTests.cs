@@ -151,9 +151,9 @@ public class GeometryTests
         Assert.False(s.Overlap(new Segment(new float3(4, 0, 0), new float3(6, 0, 0))));
         Assert.Equal(new float3(4, 0, 0), s.GetCommonEndPoint(new Segment(new float3(4, 0, 0), new float3(6, 0, 0))));
         Assert.True(s == new Segment(new float3(0.0001f, 0, 0), new float3(4, 0, 0)));
-        Assert.False(s.Equals(s.Reserve()));
-        Assert.True(s.Equals(s.Reserve(), true));
-        Assert.True(Geometry.SegmentComparer.Equals(s, s.Reserve()));
+        Assert.False(s.Equals(s.Reverse()));
+        Assert.True(s.Equals(s.Reverse(), true));
+        Assert.True(Geometry.SegmentComparer.Equals(s, s.Reverse()));
         Assert.True(s.IsPerpendicular(new Plane(new float3(1, 0, 0), 0)));
 
         var s2 = new Segment2(float2.zero, new float2(4, 0));
@@ -167,8 +167,8 @@ public class GeometryTests
         Near(new float2(1, 0), s2.GetIntersection(new Segment2(new float2(1, -1), new float2(1, 1))).Value);
         Assert.Null(s2.GetIntersection(new Segment2(new float2(0, 1), new float2(4, 1))));
         Assert.False(s2.Overlap(new Segment2(new float2(4, 0), new float2(6, 0))));
-        Assert.True(s2.Equals(s2.Reserve(), true));
-        Assert.False(s2 == s2.Reserve());
+        Assert.True(s2.Equals(s2.Reverse(), true));
+        Assert.False(s2 == s2.Reverse());
     }
 
     [Fact]

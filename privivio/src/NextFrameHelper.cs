@@ -34,13 +34,13 @@ public class NextFrameHelper : MonoBehaviour
         var frame = Time.frameCount;
         while (queue.Count > 0)
         {
-            var i = queue.Peek();
+            var job = queue.Peek();
             // Frame stamps never decrease along the queue, so every job after this one was also
             // queued this frame.
-            if (i.frame == frame) break;
+            if (job.frame == frame) break;
 
             queue.Dequeue();
-            i.action();
+            job.action();
         }
     }
 }

@@ -21,29 +21,29 @@ public class SplineIndex
     {
         var epsilon = 1e-5f;
         var totalLength = spline.GetLength(epsilon);
-        var lp = new List<Vector3>(Mathf.FloorToInt(totalLength * 2));
-        var t1 = 0f;
+        var points = new List<Vector3>(Mathf.FloorToInt(totalLength * 2));
+        var t = 0f;
         // Squared, to compare with sqrMagnitude. For length 10 a kept point lies more than about
         // 0.0098 from the previous.
         var threshold = Mathf.Pow(totalLength / 1024, 2);
 
         var p1 = spline.GetNonUniformPoint(0);
-        lp.Add(p1);
+        points.Add(p1);
 
-        while (t1 <= 1)
+        while (t <= 1)
         {
-            var p2 = spline.GetNonUniformPoint(t1);
+            var p2 = spline.GetNonUniformPoint(t);
             while ((p2 - p1).sqrMagnitude <= threshold) // very long data sets of slowly changing points cause issues
             {
-                t1 += epsilon;
-                p2 = spline.GetNonUniformPoint(t1);
+                t += epsilon;
+                p2 = spline.GetNonUniformPoint(t);
             }
 
             p1 = p2;
-            lp.Add(p2);
+            points.Add(p2);
         }
 
-        linearPoints = lp.ToArray();
+        linearPoints = points.ToArray();
     }
 
     public Vector3 GetPoint(float t)

@@ -24,9 +24,9 @@ public class SplineWrapper : MonoBehaviour
         // the curve stays visible.
         DrawSegments(uniform, 0, uniform.Length, uniform.Count * 16);
 
-        var a = uniform.Evaluate(s);
+        var marker = uniform.Evaluate(s);
         Gizmos.color = Color.red;
-        Gizmos.DrawSphere(a, NODE_SIZE);
+        Gizmos.DrawSphere(marker, NODE_SIZE);
     }
 
     void Reset()

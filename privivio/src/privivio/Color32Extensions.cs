@@ -16,13 +16,13 @@ namespace privivio
         /// <summary>
         /// Each channel is written as a 0 to 255 attribute.
         /// </summary>
-        public static void Save(this Color32 vector, XmlWriter writer, string elementName)
+        public static void Save(this Color32 color, XmlWriter writer, string elementName)
         {
             writer.WriteStartElement(elementName);
-            writer.WriteAttributeString("r", vector.r.ToString());
-            writer.WriteAttributeString("g", vector.g.ToString());
-            writer.WriteAttributeString("b", vector.b.ToString());
-            writer.WriteAttributeString("a", vector.a.ToString());
+            writer.WriteAttributeString("r", color.r.ToString());
+            writer.WriteAttributeString("g", color.g.ToString());
+            writer.WriteAttributeString("b", color.b.ToString());
+            writer.WriteAttributeString("a", color.a.ToString());
             writer.WriteEndElement();
         }
         

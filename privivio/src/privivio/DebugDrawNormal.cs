@@ -43,7 +43,7 @@ namespace privivio
             var prevColor = Gizmos.color;
             Gizmos.color = Color.cyan; // Set the color for debug lines
             // Saved so the gizmo colour and matrix can be restored for later gizmo drawing.
-            var guizmoMatrix = Gizmos.matrix;
+            var prevMatrix = Gizmos.matrix;
 
             var matrix = this.transform.localToWorldMatrix;
             Gizmos.matrix = matrix; // Apply the object's transformation matrix
@@ -58,7 +58,7 @@ namespace privivio
             }
 
             Gizmos.color = prevColor;
-            Gizmos.matrix = guizmoMatrix;
+            Gizmos.matrix = prevMatrix;
         }
     }
 }

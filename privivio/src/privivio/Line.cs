@@ -139,15 +139,15 @@ namespace privivio
             float3 num = math.cross(other.origin - origin, other.direction);
             float3 den = math.cross(direction, other.direction);
             // Length ratio gives the unsigned parameter; the next line restores the sign.
-            float num2 = math.sqrt(math.lengthsq(num) / math.lengthsq(den));
-            num2 *= math.sign(math.dot(num, den));
-            return origin + num2 * direction;
+            float t = math.sqrt(math.lengthsq(num) / math.lengthsq(den));
+            t *= math.sign(math.dot(num, den));
+            return origin + t * direction;
         }
 
         public bool GetIntersection(Line other, out float3 point)
         {
             float3? result = GetIntersection(other);
-            point = result != null ? result.GetValueOrDefault() : (float3)float.NaN;
+            point = result ?? float.NaN;
             return result != null;
         }
 

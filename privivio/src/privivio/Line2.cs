@@ -95,7 +95,7 @@ namespace privivio
         public bool GetIntersection(Line2 other, out float2 point)
         {
             float2? result = GetIntersection(other);
-            point = result != null ? result.GetValueOrDefault() : (float2)float.NaN;
+            point = result ?? float.NaN;
             return result != null;
         }
 

@@ -18,7 +18,7 @@ namespace privivio
         public readonly float distance;
 
         public static implicit operator Plane(UnityEngine.Plane unityPlane) => new Plane(unityPlane.normal, unityPlane.distance);
-        public static implicit operator UnityEngine.Plane(Plane unityPlane) => new UnityEngine.Plane(unityPlane.normal, unityPlane.distance);
+        public static implicit operator UnityEngine.Plane(Plane plane) => new UnityEngine.Plane(plane.normal, plane.distance);
 
         public Plane(float3 normal, float distance)
         {
@@ -48,7 +48,7 @@ namespace privivio
         /// </summary>
         public bool Equals(Plane other) => normal.Equals(other.normal) && distance.Equals(other.distance);
 
-        public override bool Equals(object obj) => obj != null && obj is Plane v && Equals(v);
+        public override bool Equals(object obj) => obj is Plane other && Equals(other);
 
         public override int GetHashCode()
         {
@@ -108,11 +108,9 @@ namespace privivio
         /// </summary>
         public float GetAngle90(Plane other)
         {
-            float3 a = normal;
-            float3 b = other.normal;
             // Folds [0;180] onto [0;90] so opposite-facing planes count as equal: 150 degrees
             // gives 90 - |90 - 150| = 30.
-            return (90f - Math.Abs(90f - Geometry.GetAngle180(a, b)));
+            return (90f - Math.Abs(90f - Geometry.GetAngle180(normal, other.normal)));
         }
 
         /// <summary>
@@ -120,9 +118,7 @@ namespace privivio
         /// </summary>
         public float GetAngle180(Plane other)
         {
-            var a = other.normal;
-            var b = normal;
-            return Geometry.GetAngle180(b, a);
+            return Geometry.GetAngle180(normal, other.normal);
         }
 
         public float GetDistanceAbs(float3 point)

@@ -88,8 +88,8 @@ namespace privivio
             var sum = Vector3.zero;
             for (var index = 0; index < VertexCount; index++)
             {
-                var index1 = (index + 1) % VertexCount;
-                var cross = Vector3.Cross(Vertices[index].Point, Vertices[index1].Point);
+                var nextIndex = (index + 1) % VertexCount;
+                var cross = Vector3.Cross(Vertices[index].Point, Vertices[nextIndex].Point);
                 sum += cross;
             }
 

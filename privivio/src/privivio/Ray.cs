@@ -61,8 +61,7 @@ namespace privivio
                 return false;
             // Requires the same direction, not the opposite one, so a ray contains another only if
             // it points the same way from a contained origin.
-            var directionEqual = Geometry.DirectionComparer.Equals(direction, other.direction);
-            return directionEqual;
+            return Geometry.DirectionComparer.Equals(direction, other.direction);
         }
 
         public bool Contains(Segment segment) => Contains(segment.start) && Contains(segment.end);
@@ -79,17 +78,17 @@ namespace privivio
 
         public float3? GetIntersection(Ray other)
         {
-            var i = GetIntersection(other.ToLine());
+            var intersection = GetIntersection(other.ToLine());
             // The line hit is kept only if it also lies on the other ray.
-            return i.HasValue && other.Contains(i.Value) ? i : null;
+            return intersection.HasValue && other.Contains(intersection.Value) ? intersection : null;
         }
 
         public float3? GetIntersection(Line line) => line.GetIntersection(this);
 
         public float3? GetIntersection(Segment segment)
         {
-            var i = GetIntersection(segment.ToLine());
-            return i.HasValue && segment.Contains(i.Value) ? i : null;
+            var intersection = GetIntersection(segment.ToLine());
+            return intersection.HasValue && segment.Contains(intersection.Value) ? intersection : null;
         }
     }
 }

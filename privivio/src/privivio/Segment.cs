@@ -52,10 +52,10 @@ namespace privivio
         public float3 Vector => end - start;
 
         /// <summary>
-        /// returns reserved <see cref="Segment"/>. {{start,end}} -> {{end,start}}
+        /// returns reversed <see cref="Segment"/>. {{start,end}} -> {{end,start}}
         /// </summary>
         /// <returns></returns>
-        public Segment Reserve() => new Segment(end, start);
+        public Segment Reverse() => new Segment(end, start);
 
         /// <summary>
         /// t = 0 gives start and t = 1 gives end. t is not clamped, so values outside [0, 1]
@@ -342,7 +342,7 @@ namespace privivio
             return true;
         }
 
-        public override bool Equals(object obj) => obj is Segment && Equals((Segment)obj);
+        public override bool Equals(object obj) => obj is Segment other && Equals(other);
         /// <summary>
         /// Equals uses PositionComparer tolerance, so the hash is constant like the comparers' own.
         /// </summary>

@@ -51,24 +51,24 @@ namespace privivio
         /// <summary>
         /// Returns the same segment with its endpoints swapped.
         /// </summary>
-        public Segment2 Reserve() { return new Segment2(end, start); }
+        public Segment2 Reverse() { return new Segment2(end, start); }
 
         public float2 Lerp(float t) { return math.lerp(start, end, t); }
 
         /// <summary>
         /// Returns the closest point, the unit direction and the parameter t along the segment,
         /// with t clamped to 0 or 1 past the ends. For example, with start (0,0), end (4,0) and
-        /// point (2,3), vector is 2, t is 0.5 and the position is (2,0).
+        /// point (2,3), projectedLength is 2, t is 0.5 and the position is (2,0).
         /// </summary>
         public (float2 position, float2 direction, float t) GetClosestPoint(float2 point)
         {
             var direction = Direction;
 
-            var   vector   = math.dot(direction, point - start);
-            float dist     = this.Length;
+            var   projectedLength = math.dot(direction, point - start);
+            float dist     = Length;
             // Turns the projected length into a fraction of the segment so it can be compared with
             // the 0 and 1 ends.
-            float lerpProp = vector / dist;
+            float lerpProp = projectedLength / dist;
 
             if (lerpProp <= 0)
             {
@@ -80,7 +80,7 @@ namespace privivio
                 return (end, direction, 1);
             }
 
-            return (start + vector * direction, direction, lerpProp); // Projection falls on the segment
+            return (start + projectedLength * direction, direction, lerpProp); // Projection falls on the segment
         }
 
         internal void Save(XElement parent, string name)
@@ -92,8 +92,8 @@ namespace privivio
 
         public float2 Project(float2 point)
         {
-            float2 lhs  = point - start;
-            float  dot  = math.dot(Direction, lhs);
+            float2 toPoint = point - start;
+            float  dot  = math.dot(Direction, toPoint);
 
             if (dot < 0)
             {
@@ -108,8 +108,8 @@ namespace privivio
 
         public float GetDistance(float2 point)
         {
-            float2 lhs  = point - start;
-            float  dot  = math.dot(Direction, lhs);
+            float2 toPoint = point - start;
+            float  dot  = math.dot(Direction, toPoint);
 
             if (dot < 0)
             {
@@ -223,25 +223,23 @@ namespace privivio
         /// </summary>
         public float2? GetIntersection(Segment2 other)
         {
-            float2 r = this.end  - start;
+            float2 r = end  - start;
             float2 s = other.end - other.start;
 
-            float originCross = Geometry.Cross(r,
+            float rCrossS = Geometry.Cross(r,
                                                s);
 
             // A near-zero cross product means the directions are parallel or nearly so. Dividing
             // by it would blow up, so no single point is reported, even when the segments lie on
             // each other.
-            if (Math.Abs(originCross) < 0.001f) return null; //collinear, probably
+            if (Math.Abs(rCrossS) < Geometry.DISTANCE_TOLERANCE) return null; //collinear, probably
 
-            var    q_p          = other.start - start;
-            float  num1         = Geometry.Cross(q_p, r);
-            float  t            = num1 / originCross;
+            var    delta        = other.start - start;
+            float  t            = Geometry.Cross(delta, r) / rCrossS;
 
             if (t < 0.0f || t > 1.0f) return null;
             
-            float  num2         = Geometry.Cross(q_p, s);
-            float  u            = num2 / originCross;
+            float  u            = Geometry.Cross(delta, s) / rCrossS;
 
             if (u < 0.0f || u > 1.0f) return null;
 
