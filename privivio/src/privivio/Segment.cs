@@ -120,10 +120,9 @@ namespace privivio
             var right = other.ToLine();
             // Parallel lines give no closest point; the nearest pair then involves an end point.
             var pl = left.GetClosestPoint(right);
-            var pLeft = pl.GetValueOrDefault();
             // The line-to-line distance holds only when both closest points fall inside their
             // segments.
-            if (pl.HasValue && Contains(pLeft))
+            if (pl is float3 pLeft && Contains(pLeft))
             {
                 var pRight = right.Project(pLeft);
                 if (other.Contains(pRight))
